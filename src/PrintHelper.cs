@@ -171,7 +171,7 @@ namespace Resto.Front.Plugins.Brilenor
                     var sumPayment = ((decimal)payment.Sum).ToString("#,##0.00").Replace(",", ".");
                     document.Add(
                             new XElement("pair",
-                            new XAttribute("left", payment.PaymentTypeKind == PaymentTypeKind.Cash ? "Наличные" : "Банковская карта" ?? ""),
+                            new XAttribute("left", payment.PaymentTypeKind == WebApiClient.Dto.ApiPaymentType.Cash ? "Наличные" : "Банковская карта" ?? ""),
                             new XAttribute("right", sumPayment ?? "")
                             )
                             );

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
-using Resto.Front.Plugins.Brilenor.Utils;
 
 namespace Resto.Front.Plugins.Brilenor.UI
 {

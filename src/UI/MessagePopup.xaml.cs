@@ -1,5 +1,4 @@
 using System.Windows;
-using Resto.Front.Plugins.Brilenor.Utils;
 
 namespace Resto.Front.Plugins.Brilenor.UI
 {

@@ -192,7 +192,7 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
         /// Timer callback that works on the singleton's socket rather than this object's. Any
         /// exception replaces the whole instance through GetNewInstance.
         /// </summary>
-        public void ConnectionCheck(object obj)
+        public void ConnectionCheck(object obj = null)
         {
             try
             {
