@@ -50,12 +50,14 @@ namespace Resto.Front.Plugins.Brilenor
                     .AddButtonToPluginsMenu("Цех85: Выгрузка номенклатуры", SyncNomenclature),
                 PluginContext.Operations
                     .AddButtonToPluginsMenu("Цех85: Регистрация нового клиента", RegisterNewCard),
+                PluginContext.Operations
+                    .AddButtonToPluginsMenu("Цех85: Замена карты", ReplaceOldCard),
                 PluginContext.Operations.AddButtonToOrderEditScreen("Цех85: Перенести в заказ", TransferFromCheckinToOrder)
             );
         }
 
         /// <summary>
-        /// Disposing removes the three buttons added in the constructor.
+        /// Disposing removes the four buttons added in the constructor.
         /// </summary>
         public void Dispose()
         {
@@ -273,9 +275,9 @@ namespace Resto.Front.Plugins.Brilenor
                 }
                 if (Tseh85Plugin.IsWorksViaWebSocket)
                 {
-                    // The WebSocket call takes the client Id, the old card's Track2 and the new
-                    // QR. The web API call takes only Track2 and the QR.
-                    var resp = Tseh85Plugin.WebSocket.ReplaceClientCard(client.Id, results.Track2, _qrCode);
+                    // No client id is sent: the service finds the guest by the old card's Track2
+                    // and binds the new QR to it, as the web API call does.
+                    var resp = Tseh85Plugin.WebSocket.ReplaceClientCard(null, results.Track2, _qrCode);
                     if (resp == null)
                     {
                         message = $"Ошибка связи с веб-сокетом(обратитесь в службу поддержки)";

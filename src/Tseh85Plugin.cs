@@ -125,9 +125,9 @@ namespace Resto.Front.Plugins.Brilenor
             }
         
             PaymentTypes = PluginContext.Operations.GetActivePaymentTypes(tseh85PaymentProcessor).ToList();
-            // GetActivePaymentTypes(...).ToList() has already run at this point, so this check and
-            // the one for AppPaymentTypes only fire if ToList returns null.
-            if (PaymentTypes == null)
+            // A till with no external payment type of the processor's key gets an empty list here,
+            // and so does the one for AppPaymentTypes; either stops the plug-in.
+            if (!PaymentTypes.Any())
             {
                 PluginContext.Log.Error("It is necessary to set up an external payment type with the type \"" + tseh85PaymentProcessor.PaymentSystemName + "\"");
                 PluginContext.Operations.AddErrorMessage("Необходимо настроить внешний тип оплаты с типом \"" + tseh85PaymentProcessor.PaymentSystemName + "\". Плагин остановлен..", "Пекарня", null);
@@ -136,7 +136,7 @@ namespace Resto.Front.Plugins.Brilenor
             
             foreach (var pay in  PaymentTypes) PluginContext.Log.Info($"PaymentType: {pay.Name} - {pay.Kind}");
             AppPaymentTypes = PluginContext.Operations.GetActivePaymentTypes(AppPaymentProcessor).ToList();
-            if (AppPaymentTypes == null)
+            if (!AppPaymentTypes.Any())
             {
                 PluginContext.Log.Error("It is necessary to set up an external payment type with the type \"" + AppPaymentProcessor.PaymentSystemName + "\"");
                 PluginContext.Operations.AddErrorMessage("Необходимо настроить внешний тип оплаты с типом \"" + AppPaymentProcessor.PaymentSystemName + "\". Плагин остановлен..", "Пекарня", null);

@@ -116,7 +116,7 @@ namespace Resto.Front.Api.Host
 
         private void Write(string level, string message)
         {
-            lock (_sync) LogLines.Add(level + " " + message);
+            lock (LogLines) LogLines.Add(level + " " + message);
             Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} {level} {message}");
         }
 
@@ -133,7 +133,7 @@ namespace Resto.Front.Api.Host
         private void AddMessage(string kind, string message, string source)
         {
             var text = $"{kind} [{source}] {message}";
-            lock (_sync) Messages.Add(text);
+            lock (Messages) Messages.Add(text);
             Console.WriteLine("MESSAGE " + text);
         }
 
@@ -180,7 +180,7 @@ namespace Resto.Front.Api.Host
 
         public void Print(IPrinterRef printer, XElement document)
         {
-            lock (_sync) Prints.Add(new PrintJob(printer.Name, document));
+            lock (Prints) Prints.Add(new PrintJob(printer.Name, document));
             Console.WriteLine("PRINT " + printer.Name + Environment.NewLine + document);
         }
 
