@@ -12,7 +12,9 @@ using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders.Payments;
 using Resto.Front.Api.Host;
 using Resto.Front.Plugins.Brilenor;
+using Resto.Front.Plugins.Brilenor.Cache;
 using Resto.Front.Plugins.Brilenor.Properties;
+using Resto.Front.Plugins.Brilenor.WebApiClient.Dto;
 using Resto.Front.Plugins.Brilenor.WebApiClient;
 using Resto.Front.Plugins.Brilenor.Web_Socket;
 using Xunit;
@@ -29,7 +31,11 @@ namespace Brilenor.Tests
     /// <summary>Each test class starts the till before its tests are compiled (see Till's constructor).</summary>
     public abstract class TillTest
     {
-        protected TillTest() => Till.Start();
+        protected TillTest()
+        {
+            Till.Start();
+            lock (Till.Host.Messages) Till.Host.Messages.Clear();
+        }
     }
 
     internal static class Till
@@ -51,6 +57,12 @@ namespace Brilenor.Tests
 
         static Till()
         {
+            // The service runs in this process and its requests wait on the thread pool, which
+            // the plug-in's blocking calls hold: give it room, as a separate process would have.
+            // The web API client leaves its responses open, and Mono holds a connection for each
+            // until it is collected: so the host lifts the limit of two connections to a server.
+            ThreadPool.SetMinThreads(64, 64);
+            ServicePointManager.DefaultConnectionLimit = 1000;
             Port = FreePort();
             var settings = Settings.Default;
             settings["ApiEndpoint"] = $"http://127.0.0.1:{Port}/api/";
@@ -136,6 +148,25 @@ namespace Brilenor.Tests
         public static bool HasMessage(string text) { lock (Host.Messages) return Host.Messages.Any(m => m.Contains(text)); }
 
         public static Guest Guest(string card) => Service.FindByCard(card);
+
+        /// <summary>A guest the service knows, with a new card.</summary>
+        public static Guest NewGuest(int points, int type = 0)
+        {
+            var guest = new Guest { Card = Guid.NewGuid().ToString().ToUpper(), Phone = 79000000000, Name = "Тест", Points = points, Type = type };
+            lock (Service.Guests) Service.Guests.Add(guest);
+            return guest;
+        }
+
+        /// <summary>The guest as the plug-in reads it over the chosen transport.</summary>
+        public static IClientInfo ClientInfo(string card) =>
+            Tseh85Plugin.IsWorksViaWebSocket ? (IClientInfo)Tseh85Plugin.WebSocket.GetClientInfo(card) : Tseh85WebApiClient.GetClientInfo(card);
+
+        public static OrderCheckin Checkin(Order order, string card, int points = 0)
+        {
+            var checkin = new OrderCheckin { ClientInfo = ClientInfo(card), PointsToSpend = points };
+            Tseh85Plugin.CheckinCache.AddOrUpdate(order.Id, checkin);
+            return checkin;
+        }
 
         private static int FreePort()
         {

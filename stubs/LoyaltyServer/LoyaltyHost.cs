@@ -47,6 +47,7 @@ namespace LoyaltyServer
             catch (Exception ex) { answer = (400, JsonConvert.SerializeObject(new { Result = 1, ErrorMessage = ex.Message })); }
             var bytes = Encoding.UTF8.GetBytes(answer.Body ?? "");
             e.Response.StatusCode = answer.Status;
+            e.Response.KeepAlive = false;
             e.Response.ContentType = "application/json; charset=utf-8";
             e.Response.ContentLength64 = bytes.Length;
             e.Response.OutputStream.Write(bytes, 0, bytes.Length);
@@ -74,7 +75,7 @@ namespace LoyaltyServer
                 var token = Service.Authorize((string)data["ClientID"], (string)data["ClientSecret"]);
                 if (token == null) return (401, "");
                 e.Response.Headers.Add("Token", token);
-                return (200, Response(0, null));
+                return (200, "");
             }
             if (!IsAuthorized(e)) return (401, "");
             var query = e.Request.QueryString;
