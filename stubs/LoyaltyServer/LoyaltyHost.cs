@@ -27,7 +27,7 @@ namespace LoyaltyServer
             _server = new HttpServer(IPAddress.Loopback, port);
             _server.OnGet += (s, e) => Handle(e, HandleGet);
             _server.OnPost += (s, e) => Handle(e, HandlePost);
-            _server.AddWebSocketService("/ws", () => new TerminalSession(this));
+            _server.AddWebSocketService<TerminalSession>("/ws", session => session.Host = this);
             _server.Start();
         }
 
@@ -253,15 +253,13 @@ namespace LoyaltyServer
 
         private sealed class TerminalSession : WebSocketBehavior
         {
-            private readonly LoyaltyHost _host;
-
-            public TerminalSession(LoyaltyHost host) { _host = host; }
+            public LoyaltyHost Host { get; set; }
 
             protected override void OnMessage(MessageEventArgs e)
             {
                 var text = e.IsBinary ? Encoding.UTF8.GetString(e.RawData) : e.Data;
                 Console.WriteLine("WS <= " + text);
-                var answer = _host.OnTerminalMessage(text);
+                var answer = Host.OnTerminalMessage(text);
                 if (answer == null) return;
                 Console.WriteLine("WS => " + answer);
                 Send(answer);
