@@ -16,6 +16,13 @@ namespace Brilenor.Tests
             return context;
         }
 
+        private static void Close(Order order, decimal cash)
+        {
+            Till.Pay(order, "Наличные", cash);
+            Till.Host.PayOrder(null, order);
+            Till.Host.RaiseOrderChanged(order);
+        }
+
         [Theory, InlineData(true), InlineData(false)]
         public void Payment_screen_gives_staff_their_discount_once_and_prints_the_cheque(bool webSocket)
         {
@@ -67,10 +74,8 @@ namespace Brilenor.Tests
             var guest = Till.NewGuest(0);
             var order = Till.Order(Till.Line(Till.Croissant, 2));
             Till.Checkin(order, guest.Card);
-            Till.Pay(order, "Наличные", 300);
-            Till.Host.PayOrder(null, order);
 
-            Till.Host.RaiseOrderChanged(order);
+            Close(order, 300);
 
             Till.Until(() => guest.Purchases.Count == 1);
             Assert.Equal((300m, 15), (guest.Purchases[0].Price, guest.Points));
@@ -86,18 +91,14 @@ namespace Brilenor.Tests
             var info = Till.ClientInfo(Till.AnnaCard);
             info.Id = card;
             Tseh85Plugin.CheckinCache.AddOrUpdate(rejected.Id, new Resto.Front.Plugins.Brilenor.Cache.OrderCheckin { ClientInfo = info });
-            Till.Pay(rejected, "Наличные", 80);
-            Till.Host.PayOrder(null, rejected);
-            Till.Host.RaiseOrderChanged(rejected);
+            Close(rejected, 80);
             Till.Until(() => !Tseh85Plugin.CheckinCache.Contains(rejected.Id));
             Assert.Null(Till.Service.RegisterCard("79990000000", card));
 
             var guest = Till.NewGuest(0);
             var next = Till.Order(Till.Line(Till.Croissant, 1));
             Till.Checkin(next, guest.Card);
-            Till.Pay(next, "Наличные", 150);
-            Till.Host.PayOrder(null, next);
-            Till.Host.RaiseOrderChanged(next);
+            Close(next, 150);
 
             Till.Until(() => Till.Guest(card).Purchases.Count == 1);
             Assert.Equal(80m, Till.Guest(card).Purchases[0].Price);

@@ -124,10 +124,10 @@ namespace Resto.Front.Api
         IClient TryGetClientById(Guid id);
         IClient TryGetClientByPhone(ICredentials credentials, string phone);
 
-        IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool includeClosed);
+        IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool onlyOpen);
         IOrder GetOrderById(Guid id);
         IOrder TryGetOrderById(Guid id);
-        IReadOnlyList<IDeliveryOrder> GetDeliveryOrders(bool includeClosed);
+        IReadOnlyList<IDeliveryOrder> GetDeliveryOrders(bool includeDeleted);
         IDeliveryOrder GetDeliveryOrderById(Guid id);
 
         IEditSession CreateEditSession();

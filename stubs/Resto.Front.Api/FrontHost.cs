@@ -222,16 +222,16 @@ namespace Resto.Front.Api.Host
 
         #region Orders
 
-        public IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool includeClosed)
+        public IReadOnlyList<IOrder> GetOrders(bool includeDeleted, bool onlyOpen)
         {
             lock (_sync)
-                return Orders.Where(o => (includeDeleted || o.Status != OrderStatus.Deleted) && (includeClosed || o.Status != OrderStatus.Closed)).ToList();
+                return Orders.Where(o => (includeDeleted || o.Status != OrderStatus.Deleted) && (!onlyOpen || o.Status != OrderStatus.Closed)).ToList();
         }
 
         public IOrder TryGetOrderById(Guid id) { lock (_sync) return Orders.FirstOrDefault(o => o.Id == id); }
         public IOrder GetOrderById(Guid id) => TryGetOrderById(id) ?? throw new InvalidOperationException($"IOrder with id {id} not found.");
-        public IReadOnlyList<IDeliveryOrder> GetDeliveryOrders(bool includeClosed) =>
-            GetOrders(includeClosed, includeClosed).OfType<IDeliveryOrder>().ToList();
+        public IReadOnlyList<IDeliveryOrder> GetDeliveryOrders(bool includeDeleted) =>
+            GetOrders(includeDeleted, false).OfType<IDeliveryOrder>().ToList();
         public IDeliveryOrder GetDeliveryOrderById(Guid id) => (IDeliveryOrder)GetOrderById(id);
 
         /// <summary>Adds an order the cashier opened; it gets the next order number.</summary>
