@@ -33,7 +33,7 @@ namespace Brilenor.Tests
 
             var context = ToPayment(order);
 
-            var discount = Assert.Single(order.Discounts);
+            var discount = (DiscountItem)Assert.Single(order.Discounts);
             Assert.Equal((Tseh85Plugin.DiscountType, 60m), (discount.DiscountType, discount.Sum));
             Assert.True(context.ChequeAdditionalInfo.NeedPrint);
         }

@@ -20,9 +20,9 @@ namespace Resto.Front.Api.Data.Assortment
     public enum ProductType { DISH, GOODS, MODIFIER, SERVICE }
 
     public interface IProductCategory : IEntity { string Name { get; } }
-    public interface IProductGroup : IEntity { string Name { get; } }
+    public interface IProductGroup : IEntity { }
     public interface IProductScale : IEntity { }
-    public interface IProductSize : IEntity { string Name { get; } }
+    public interface IProductSize : IEntity { }
 
     public interface IProduct : IEntity
     {
@@ -57,9 +57,9 @@ namespace Resto.Front.Api.Data.Organization
 {
     using Resto.Front.Api.Data.Common;
 
-    public interface IPriceCategory : IEntity { string Name { get; } }
-    public interface ITable : IEntity { int Number { get; } }
-    public interface IRestaurantSection : IEntity { string Name { get; } IReadOnlyList<ITable> Tables { get; } }
+    public interface IPriceCategory : IEntity { }
+    public interface ITable : IEntity { }
+    public interface IRestaurantSection : IEntity { IReadOnlyList<ITable> Tables { get; } }
     public interface ITerminalsGroup : IEntity { string Name { get; } IPriceCategory PriceCategory { get; } }
     public interface ITerminal : IEntity { string Name { get; } }
     public interface IRestaurant : IEntity
@@ -71,7 +71,7 @@ namespace Resto.Front.Api.Data.Organization
         string Address { get; }
     }
     public interface ICashRegister : IEntity { int Number { get; } }
-    public interface IPointOfSale : IEntity { string Name { get; } ICashRegister CashRegister { get; } }
+    public interface IPointOfSale : IEntity { ICashRegister CashRegister { get; } }
     public interface ICafeSession : IEntity { int Number { get; } DateTime OpenTime { get; } }
 }
 
@@ -89,7 +89,7 @@ namespace Resto.Front.Api.Data.Payments
         decimal MaxSum { get; }
     }
     public interface IDiscountType : IEntity { string Name { get; } }
-    public interface IDiscountItem : IEntity { IDiscountType DiscountType { get; } decimal Sum { get; } }
+    public interface IDiscountItem : IEntity { IDiscountType DiscountType { get; } }
     /// <summary>What the host hands a payment processor beside the order; the plug-in only passes it on.</summary>
     public interface IPaymentDataContext { }
 
@@ -99,15 +99,11 @@ namespace Resto.Front.Api.Data.Payments
         public ChequeAdditionalInfo(bool needPrint, string phone, string email, string comment)
         {
             NeedPrint = needPrint;
-            Phone = phone;
             Email = email;
-            Comment = comment;
         }
 
         public bool NeedPrint { get; }
-        public string Phone { get; }
         public string Email { get; }
-        public string Comment { get; }
     }
 }
 
@@ -122,9 +118,9 @@ namespace Resto.Front.Api.Data.Orders
     public enum OrderItemCourse { Default, VIP, First, Second, Third }
     public enum WriteoffType { None, Cafe, Waiter, User }
 
-    public interface IOrderType : IEntity { string Name { get; } OrderServiceTypes OrderServiceType { get; } }
-    public interface IRemovalType : IEntity { string Name { get; } WriteoffType WriteoffType { get; } }
-    public interface IDeliveryCancelCause : IEntity { string Name { get; } }
+    public interface IOrderType : IEntity { OrderServiceTypes OrderServiceType { get; } }
+    public interface IRemovalType : IEntity { WriteoffType WriteoffType { get; } }
+    public interface IDeliveryCancelCause : IEntity { }
 
     /// <summary>How removed items are written off.</summary>
     public sealed class WriteoffOptions
@@ -157,7 +153,7 @@ namespace Resto.Front.Api.Data.Orders
         IReadOnlyList<IOrderModifierItem> CommonModifiers { get; }
     }
     public interface IOrderServiceItem : IOrderItem { IProduct Service { get; } decimal ResultSum { get; } }
-    public interface IOrderGuestItem : IEntity, IOrderGuestItemStub { string Name { get; } }
+    public interface IOrderGuestItem : IEntity, IOrderGuestItemStub { }
 
     public interface IOrder : IEntity, IOrderStub
     {
@@ -179,7 +175,6 @@ namespace Resto.Front.Api.Data.Orders
     {
         DeliveryStatus DeliveryStatus { get; }
         IOrderType OrderType { get; }
-        string DeliveryComment { get; }
     }
 }
 
@@ -193,24 +188,20 @@ namespace Resto.Front.Api.Data.Brd
         public bool IsMain { get; set; }
     }
 
-    public interface IClient : IEntity, IClientStub
-    {
-        string Name { get; }
-        IReadOnlyList<PhoneDto> Phones { get; }
-    }
+    public interface IClient : IEntity, IClientStub { }
 }
 
 namespace Resto.Front.Api.Data.Security
 {
     using Resto.Front.Api.Data.Common;
 
-    public interface IUser : IEntity { string Name { get; } }
-    public interface ICredentials { IUser User { get; } }
+    public interface IUser : IEntity { }
+    public interface ICredentials { }
 }
 
 namespace Resto.Front.Api.Data.Print
 {
-    public interface IPrinterRef { string Name { get; } }
+    public interface IPrinterRef { }
 }
 
 namespace Resto.Front.Api.Data.Screens
@@ -222,7 +213,7 @@ namespace Resto.Front.Api.Data.Screens
 
 namespace Resto.Front.Api.Data.View
 {
-    public enum InputDialogTypes { Number, String }
+    public enum InputDialogTypes { Number }
 
     public class InputDialogResult { }
     public class NumberInputDialogResult : InputDialogResult { public NumberInputDialogResult(int number) { Number = number; } public int Number { get; } }

@@ -202,7 +202,7 @@ namespace Resto.Front.Api.Host
         public IReadOnlyList<IDiscountItem> Discounts => DiscountList.ToList();
         public IReadOnlyList<ITable> Tables => TableList.ToList();
         public decimal FullSum => ItemList.OfType<CookingItem>().Where(i => !i.Deleted).Sum(i => i.Total);
-        public decimal ResultSum => FullSum - DiscountList.Sum(d => d.Sum);
+        public decimal ResultSum => FullSum - DiscountList.OfType<DiscountItem>().Sum(d => d.Sum);
         public decimal ProcessedPaymentsSum => PaymentList.OfType<PaymentItem>().Where(p => p.IsProcessed).Sum(p => p.Sum);
 
         /// <summary>A new order with one guest, as the cashier opens it.</summary>

@@ -180,8 +180,9 @@ namespace Resto.Front.Api.Host
 
         public void Print(IPrinterRef printer, XElement document)
         {
-            lock (Prints) Prints.Add(new PrintJob(printer.Name, document));
-            Console.WriteLine("PRINT " + printer.Name + Environment.NewLine + document);
+            var name = ((NamedEntity)printer).Name;
+            lock (Prints) Prints.Add(new PrintJob(name, document));
+            Console.WriteLine("PRINT " + name + Environment.NewLine + document);
         }
 
         public IReadOnlyList<IProduct> GetActiveProducts() => Products.Where(p => p.IsActive).ToList();
