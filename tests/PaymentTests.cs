@@ -13,8 +13,8 @@ namespace Brilenor.Tests
 {
     public class PaymentTests : TillTest
     {
-        private static readonly PaymentProcessor Processor = Till.Processor;
-        private static readonly AppPaymentProcessor App = Tseh85Plugin.AppPaymentProcessor;
+        private static PaymentProcessor Processor => Till.Processor;
+        private static AppPaymentProcessor App => Tseh85Plugin.AppPaymentProcessor;
 
         private static void CollectData(Order order, ViewManager viewManager, params string[] scans) =>
             Till.WithScan(viewManager, () => Processor.CollectData(order.Id, Till.PaymentType("Цех85").Id, Till.Host.User, null, viewManager, null), scans);

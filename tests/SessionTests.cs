@@ -18,12 +18,17 @@ namespace Brilenor.Tests
     /// </summary>
     public class SessionTests : TillTest
     {
-        private static readonly Tseh85Plugin Plugin = (Tseh85Plugin)FormatterServices.GetUninitializedObject(typeof(Tseh85Plugin));
+        private readonly Tseh85Plugin _plugin;
 
-        private static IDisposable Subscribe(IObservable<(IReceiptPrinter, IViewManager)> notification, string handler)
+        public SessionTests()
+        {
+            _plugin = (Tseh85Plugin)FormatterServices.GetUninitializedObject(typeof(Tseh85Plugin));
+        }
+
+        private IDisposable Subscribe(IObservable<(IReceiptPrinter, IViewManager)> notification, string handler)
         {
             var method = typeof(Tseh85Plugin).GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic);
-            return notification.Subscribe((Action<(IReceiptPrinter, IViewManager)>)method.CreateDelegate(typeof(Action<(IReceiptPrinter, IViewManager)>), Plugin));
+            return notification.Subscribe((Action<(IReceiptPrinter, IViewManager)>)method.CreateDelegate(typeof(Action<(IReceiptPrinter, IViewManager)>), _plugin));
         }
 
         [Fact]
@@ -55,13 +60,13 @@ namespace Brilenor.Tests
         public void Dispose_closes_the_database_and_the_subscriptions()
         {
             var subscriptions = new CompositeDisposable(Subscribe(Till.Host.CafeSessionClosing, "ClearOnCafeClosing"));
-            typeof(Tseh85Plugin).GetField("_subscriptions", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(Plugin, subscriptions);
+            typeof(Tseh85Plugin).GetField("_subscriptions", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_plugin, subscriptions);
             var database = new DataBase(Path.Combine(Till.Host.DataDirectory, "dispose.db"));
             var shared = Tseh85Plugin.Db;
             Tseh85Plugin.Db = database;
             try
             {
-                Plugin.Dispose();
+                _plugin.Dispose();
             }
             finally
             {

@@ -156,7 +156,7 @@ namespace Resto.Front.Api
         public IDisposable Subscribe(Func<T, bool> handler)
         {
             lock (_handlers) _handlers.Add(handler);
-            return new Unsubscriber(() => { lock (_handlers) _handlers.Remove(handler); });
+            return System.Reactive.Disposables.Disposable.Create(() => { lock (_handlers) _handlers.Remove(handler); });
         }
 
         /// <summary>Raises the event; true when any handler took it.</summary>
@@ -167,13 +167,6 @@ namespace Resto.Front.Api
             var handled = false;
             foreach (var handler in handlers) handled |= handler(args);
             return handled;
-        }
-
-        private sealed class Unsubscriber : IDisposable
-        {
-            private Action _action;
-            public Unsubscriber(Action action) { _action = action; }
-            public void Dispose() { _action?.Invoke(); _action = null; }
         }
     }
 }

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using System.Xml.Linq;
 using Resto.Front.Api.Common;
@@ -140,13 +141,13 @@ namespace Resto.Front.Api.Host
         public IDisposable AddButtonToPluginsMenu(string caption, Action<(IViewManager vm, IReceiptPrinter printer)> callback)
         {
             PluginsMenu.Add(caption, callback);
-            return new Removal(() => PluginsMenu.Remove(caption));
+            return Disposable.Create(() => PluginsMenu.Remove(caption));
         }
 
         public IDisposable AddButtonToOrderEditScreen(string caption, Action<(IOrder order, IOperationService os, IViewManager vm)> callback)
         {
             OrderEditButtons.Add(caption, callback);
-            return new Removal(() => OrderEditButtons.Remove(caption));
+            return Disposable.Create(() => OrderEditButtons.Remove(caption));
         }
 
         /// <summary>The licence of the plug-in's module is checked here; this host holds no licence, so it always refuses.</summary>
@@ -156,13 +157,6 @@ namespace Resto.Front.Api.Host
         }
 
         public ICredentials AuthenticateByPin(string pin) => new Credentials(User);
-
-        private sealed class Removal : IDisposable
-        {
-            private Action _action;
-            public Removal(Action action) { _action = action; }
-            public void Dispose() { _action?.Invoke(); _action = null; }
-        }
 
         #endregion
 
