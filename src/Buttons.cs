@@ -314,7 +314,7 @@ namespace Resto.Front.Plugins.Brilenor
             }
         }
 
-        private void TransferFromCheckinToOrder((IOrder order, IOperationService opService, IViewManager viewManager) obj)
+        internal static void TransferFromCheckinToOrder((IOrder order, IOperationService opService, IViewManager viewManager) obj)
         {
             var order = obj.order;
             var opService = obj.opService;

@@ -24,7 +24,7 @@ namespace Resto.Front.Plugins.Brilenor
         private readonly HashSet<Guid> _closedOrderIds;
         private readonly PaymentProcessor _processor;
         private readonly AppPaymentProcessor _appProcessor;
-        private int _previousState;
+        private readonly Dictionary<Guid, int> _previousState = new Dictionary<Guid, int>();
 
         public OrderChangedSubscriber(ref PaymentProcessor paymentProcessor, ref AppPaymentProcessor appPaymentProcessor)
         {
@@ -248,9 +248,7 @@ namespace Resto.Front.Plugins.Brilenor
                     {
                         newEntry.PointsToSpend = checkin.ClientInfo.PaidPoints.Value;
 
-                        // The cache keeps the original check-in, while the points amount is stored
-                        // in newEntry, which is never written back to the cache.
-                        Tseh85Plugin.CheckinCache.AddOrUpdate(order.Id, checkin);
+                        Tseh85Plugin.CheckinCache.AddOrUpdate(order.Id, newEntry);
 
                         var tseh85Payments = operations.GetActivePaymentTypes(_processor);
                         if (tseh85Payments.Any())
@@ -408,15 +406,13 @@ namespace Resto.Front.Plugins.Brilenor
             // The cached points value is compared as a whole number, so a change that stays within
             // the same integer (10.2 to 10.7) is treated as no change and is not written to the
             // check-in cache.
-            if (_previousState == Convert.ToInt32(newPaymentSum))
+            _previousState.TryGetValue(order.Id, out var previousState);
+            if (previousState == Convert.ToInt32(newPaymentSum))
             {
                 return;
             }
 
-            // The last seen bonus payment sum is kept for the whole subscriber, not per order, so
-            // a change on one order can suppress the update for another order that has the same
-            // rounded sum.
-            _previousState = Convert.ToInt32(newPaymentSum);
+            _previousState[order.Id] = Convert.ToInt32(newPaymentSum);
 
             if (newPaymentSum != checkin.PointsToSpend)
             {

@@ -124,7 +124,7 @@ namespace Brilenor.Tests
         }
 
         [Fact]
-        public void Changed_order_keeps_the_points_payment_in_the_checkin()
+        public void Points_paid_on_each_order_and_in_the_app_reach_its_checkin()
         {
             var order = Till.Order(Till.Line(Till.Croissant, 1));
             Tseh85Plugin.CheckinCache.AddOrUpdate(order.Id, new Resto.Front.Plugins.Brilenor.Cache.OrderCheckin { ClientInfo = Till.ClientInfo(Till.AnnaCard) });
@@ -137,6 +137,17 @@ namespace Brilenor.Tests
             points.Sum = 30;
             Till.Host.RaiseOrderChanged(order);
             Assert.Equal(30, Tseh85Plugin.CheckinCache.GetById(order.Id).PointsToSpend);
+
+            var other = Till.Order(Till.Line(Till.Croissant, 1));
+            Till.Checkin(other, Till.AnnaCard);
+            Till.Pay(other, "Цех85", 30);
+            Till.Host.RaiseOrderChanged(other);
+            Assert.Equal(30, Tseh85Plugin.CheckinCache.GetById(other.Id).PointsToSpend);
+
+            var app = Till.Order(Till.Line(Till.Croissant, 2), Till.Line(Till.Cappuccino, 1));
+            Till.Checkin(app, Till.MariaCard);
+            ToPayment(app);
+            Assert.Equal(40, Tseh85Plugin.CheckinCache.GetById(app.Id).PointsToSpend);
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
         private IOrder _currentOrder;
 
         /// <summary>
-        /// Entries are added when the add-items button is pressed. This class never reads them.
+        /// Entries are added when the add-items button is pressed and read when payment starts.
         /// </summary>
         private List<KeyValuePair<Guid, int>> KeyPresses = new List<KeyValuePair<Guid, int>>();
         /// <summary>
@@ -256,6 +256,10 @@ namespace Resto.Front.Plugins.Brilenor.UI
 
         private void OnNavigatingToPaymentScreen(IOrder order, IPointOfSale pos, IOperationService operations, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context)
         {
+            if (KeyPresses.RemoveAll(a => a.Key == order.Id) > 0)
+            {
+                Buttons.TransferFromCheckinToOrder((order, operations, viewManager));
+            }
             // A promo product is added only for an order that had a promo code scanned while it
             // was being edited. Only the first stored choice for the order is used.
             if (MegaKeyPresses.Any(a => a.Key == order.Id))
