@@ -57,11 +57,12 @@ namespace Resto.Front.Plugins.Brilenor
         }
 
         /// <summary>
-        /// Disposing removes the four buttons added in the constructor.
+        /// Disposing removes the four buttons added in the constructor and releases the scan wait.
         /// </summary>
         public void Dispose()
         {
             _subscriptions.Dispose();
+            _qrReceived.Dispose();
         }
 
         public void SyncNomenclature((IViewManager manager, IReceiptPrinter printer) obj)
@@ -136,6 +137,8 @@ namespace Resto.Front.Plugins.Brilenor
             // The listener is cleared before subscribing so that keystrokes typed before this
             // prompt, such as the phone number, are not taken as the QR text.
             _keyboardListener.Clear();
+            // A scan left over from an earlier wait must not release this one.
+            _qrReceived.Reset();
             _keyboardListener.NewText += ChangeCurrentQr;
             obj.manager.ChangeProgressBarMessage("Просканируйте QR код...");
             // This blocks the calling thread for up to MaxWait (10 s) while ChangeCurrentQr,
@@ -239,6 +242,7 @@ namespace Resto.Front.Plugins.Brilenor
                     }
             PluginContext.Log.Info(results.Track2);
             _keyboardListener.Clear();
+            _qrReceived.Reset();
             _keyboardListener.NewText += ChangeCurrentQr;
             obj.manager.ChangeProgressBarMessage("Просканируйте QR код...");
             if (!_qrReceived.WaitOne(MaxWait))

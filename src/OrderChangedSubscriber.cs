@@ -129,6 +129,7 @@ namespace Resto.Front.Plugins.Brilenor
                     foreach (var paymentItem in order.Payments.ToList())
                     {
                         operations.DeletePaymentItem(paymentItem, order, operations.GetCredentials());
+                        order = operations.GetOrderById(order.Id);
                     }
 
                     var items = order.Items.ToList();
@@ -152,7 +153,7 @@ namespace Resto.Front.Plugins.Brilenor
                             {
                                 currentIndex = ChooserPopup.ShowPopup("Выберите продукт для просмотра ошибки", "", options);
                                 if (currentIndex != -1)
-                                    MessagePopup.ShowPopup(options[currentIndex], null);
+                                    MessagePopup.ShowPopup(productsForComboBox[currentIndex].Message, options[currentIndex]);
                             }
                             while (currentIndex != -1);
                         }
@@ -208,8 +209,9 @@ namespace Resto.Front.Plugins.Brilenor
                 };
 
                 // Prepaid card and points payments are applied only for current orders; other
-                // order types keep the check-in unchanged.
-                if (checkin.ClientInfo.OrderType == ApiOrderType.CurrentPaid || checkin.ClientInfo.OrderType == ApiOrderType.CurrentNotPaid)
+                // order types keep the check-in unchanged, and a check-in the staff branch above
+                // removed is not written back.
+                if (Tseh85Plugin.CheckinCache.Contains(order.Id) && (checkin.ClientInfo.OrderType == ApiOrderType.CurrentPaid || checkin.ClientInfo.OrderType == ApiOrderType.CurrentNotPaid))
                 {
                     OrderCheckin newEntry = new OrderCheckin();
 
@@ -464,6 +466,13 @@ namespace Resto.Front.Plugins.Brilenor
                     Tseh85WebApiClient.SendPool();
                 });
 
+            // A send that throws is logged and reported, and the pool is still flushed.
+            task.ContinueWith(t =>
+            {
+                PluginContext.Log.Error($"Error sending order #{order.Number}", t.Exception);
+                PluginContext.Operations.AddWarningMessage($"Ошибка при отправке заказа #{order.Number}.");
+                Tseh85WebApiClient.SendPool();
+            }, TaskContinuationOptions.OnlyOnFaulted);
             task.Start();
         }
     }

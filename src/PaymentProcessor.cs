@@ -58,7 +58,9 @@ namespace Resto.Front.Plugins.Brilenor
 		}
 
 		public void Dispose()
-		{ }
+		{
+			_qrReceived.Dispose();
+		}
 
 		//метод вызывается после окончательного заполнения сумм оплаты.
 		public void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
@@ -97,6 +99,8 @@ namespace Resto.Front.Plugins.Brilenor
 			{
 				// эмуляция сканера
 				_keyboardListener.Clear();
+				// A scan left over from an earlier wait must not release this one.
+				_qrReceived.Reset();
 				_keyboardListener.NewText += this.ChangeCurrentQr;
 				PluginContext.Log.Info("Scanning the QR code.");
 				viewManager.ChangeProgressBarMessage("Просканируйте QR код...");

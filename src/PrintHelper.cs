@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Orders;
@@ -13,6 +14,12 @@ namespace Resto.Front.Plugins.Brilenor
 {
     public class PrintHelper
     {
+        /// <summary>
+        /// Amounts are formatted with a space between groups and a decimal comma, whatever the
+        /// till's culture, so Replace leaves a single decimal point: 1234.5 prints as "1 234.50".
+        /// </summary>
+        private static readonly CultureInfo AmountCulture = CultureInfo.GetCultureInfo("ru-RU");
+
         public static void PrintConsignmentNoteCheque(long orderId, List<Product> products, List<PaymentType> typePayments, int points)
         {
             // The document is declared outside the try so that the catch can log whatever part of
@@ -165,10 +172,7 @@ namespace Resto.Front.Plugins.Brilenor
 
                 foreach (var payment in typePayments)
                 {
-                    // The "#,##0.00" format inserts a group separator; when the culture uses a
-                    // comma there, Replace turns it into a point too, so 1234.5 can print as
-                    // "1.234.50".
-                    var sumPayment = ((decimal)payment.Sum).ToString("#,##0.00").Replace(",", ".");
+                    var sumPayment = ((decimal)payment.Sum).ToString("#,##0.00", AmountCulture).Replace(",", ".");
                     document.Add(
                             new XElement("pair",
                             new XAttribute("left", payment.PaymentTypeKind == WebApiClient.Dto.ApiPaymentType.Cash ? "Наличные" : "Банковская карта" ?? ""),
@@ -181,7 +185,7 @@ namespace Resto.Front.Plugins.Brilenor
                 // no bonus line, but negative points still lower the total.
                 if (points > 0)
                 {
-                    var sumBonus = ((decimal)points).ToString("#,##0.00").Replace(",", ".");
+                    var sumBonus = ((decimal)points).ToString("#,##0.00", AmountCulture).Replace(",", ".");
                     document.Add(
                         new XElement("pair",
                         new XAttribute("left", "Бонусами"),
@@ -194,7 +198,7 @@ namespace Resto.Front.Plugins.Brilenor
                 // as one rouble; it is not taken from the product lines, so it matches the item
                 // sums only if the callers pass matching data. With payments of 300 and 150 and 50
                 // points it prints 500.00.
-                var totalAmount = ((decimal)(typePayments.Sum(x => x.Sum) + points)).ToString("#,##0.00").Replace(",", ".");
+                var totalAmount = ((decimal)(typePayments.Sum(x => x.Sum) + points)).ToString("#,##0.00", AmountCulture).Replace(",", ".");
                 document.Add(
                             new XElement("line", new XAttribute("symbols", "-"))
                             );

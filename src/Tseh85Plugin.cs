@@ -320,13 +320,13 @@ namespace Resto.Front.Plugins.Brilenor
         }
 
         /// <summary>
-        /// The database is disposed before the subscriptions. A notification arriving in between
-        /// could touch a closed database.
+        /// The subscriptions are disposed before the database, so no notification reaches a closed
+        /// database.
         /// </summary>
         public void Dispose()
         {
-            Db.Dispose();
             _subscriptions.Dispose();
+            Db.Dispose();
         }
 
         private void TaskScheduler_UnobservedTaskException(object sender, UnobservedTaskExceptionEventArgs e)

@@ -50,10 +50,9 @@ namespace Resto.Front.Plugins.Brilenor.UI
         List<ChooserOption> ButtonsList = new List<ChooserOption>();
 
         /// <summary>
-        /// Stays 0 if the window closes without a button press, which matches the first option's
-        /// index.
+        /// Stays -1, as on cancel, if the window closes without a button press.
         /// </summary>
-        public int InputResult { get; private set; }
+        public int InputResult { get; private set; } = -1;
 
         public ChooserPopUpWindow(string message, List<string> options, string headerText)
         {

@@ -48,7 +48,8 @@ namespace Resto.Front.Plugins.Brilenor.UI
         private List<KeyValuePair<Guid, int>> KeyPresses = new List<KeyValuePair<Guid, int>>();
         /// <summary>
         /// Maps an order id to the chosen modifier product id. An order can hold several entries,
-        /// but payment uses only the first match, and entries are never removed.
+        /// but payment uses only the first match; the order's entries are removed once its promo
+        /// product is added.
         /// </summary>
         private List<KeyValuePair<Guid, Guid>> MegaKeyPresses = new List<KeyValuePair<Guid, Guid>>();
 
@@ -278,6 +279,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
                     try
                     {
                         operations.SubmitChanges(operations.GetCredentials(), session);
+                        MegaKeyPresses.RemoveAll(p => p.Key == order.Id);
                         operations.AddNotificationMessage($"В заказ №{order.Number} добавлены продукты по акции");
                     }
                     catch (Exception ex)
@@ -300,14 +302,16 @@ namespace Resto.Front.Plugins.Brilenor.UI
             {
 
                 _currentOrder = screenWithBasket.Order;
-                // Handlers are added each time an order edit screen opens and removed only on a
-                // non-edit screen. Two edit screens in a row would subscribe the same handler
-                // twice.
+                // Handlers are added each time an order edit screen opens and removed on a
+                // non-edit screen; each is removed first, so two edit screens in a row subscribe
+                // it once.
                 _listener.Clear();
+                _listener.NewText -= CardReaded;
                 _listener.NewText += CardReaded;
                 if (MegaListener != null)
                 {
                     MegaListener.Clear();
+                    MegaListener.NewText -= MegaQrReaded;
                     MegaListener.NewText += MegaQrReaded;
                 }
                 
