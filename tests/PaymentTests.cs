@@ -59,6 +59,18 @@ namespace Brilenor.Tests
         }
 
         [Fact]
+        public void Check_names_a_combined_dish_by_its_product()
+        {
+            Till.Use(true);
+            var order = Till.Order();
+            order.ItemList.Add(new CompoundItem { Amount = 1, Primary = new CompoundComponent { Product = Till.Product(Till.Croissant), Price = 150 } });
+
+            CollectData(order, new ViewManager(new NumberInputDialogResult(0)), Till.AnnaCard);
+
+            Assert.True(Tseh85Plugin.CheckinCache.Contains(order.Id));
+        }
+
+        [Fact]
         public void Points_dialog_asks_again_until_the_points_fit_the_balance_and_the_order()
         {
             Till.Use(false);

@@ -4,8 +4,10 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Host;
+using Product = Resto.Front.Api.Host.Product;
 using Resto.Front.Plugins.Brilenor;
 using Resto.Front.Plugins.Brilenor.Rpc.DTOs;
 using Resto.Front.Plugins.Brilenor.Rpc.Methods;
@@ -66,6 +68,22 @@ namespace Brilenor.Tests
         }
 
         [Fact]
+        public void Delivery_takes_a_simple_modifier_of_a_dish_that_has_modifier_groups_too()
+        {
+            Till.Use(true);
+            var sugar = new Product("Сахар", 40) { Type = ProductType.MODIFIER };
+            var bun = new Product("Булочка", 300);
+            bun.SimpleModifiers.Add(sugar);
+            bun.GroupModifiers.AddRange(Till.Product(Till.Croissant).GroupModifiers);
+            Till.Host.Products.AddRange(new[] { bun, sugar });
+
+            var answer = CallTerminal("CreateDelivery", Delivery(7005, new[] { new { id = bun.Id, name = "Булочка", quantity = 1, price = 300, modifiers = new[] { new { id = sugar.Id, name = "Сахар", quantity = 1, price = 40 } } } }));
+
+            var order = Till.Host.Orders.OfType<DeliveryOrder>().Single(o => o.Number == (int)answer["result"]["deliveryNumber"]);
+            Assert.Equal(sugar.Id, order.Items.Cast<ProductItem>().Single().Modifiers.Single().Product.Id);
+        }
+
+        [Fact]
         public void Delivery_refuses_a_product_the_till_does_not_have_a_repeated_order_and_an_unknown_order()
         {
             Till.Use(true);
@@ -109,6 +127,22 @@ namespace Brilenor.Tests
             Assert.NotEqual(token, socket.Token);
             Assert.True(Till.Service.IsValidToken(socket.Token));
             Assert.Equal("Анна Смирнова", Till.ClientInfo(Till.AnnaCard).Name);
+
+            // The last check found no link; the cashier's lookup reconnects first.
+            socket.StopWs();
+            Tseh85WebSocket.IsConnected = false;
+            Assert.Equal("Анна Смирнова", Till.ClientInfo(Till.AnnaCard).Name);
+            Assert.True(Tseh85WebSocket.IsConnected);
+        }
+
+        [Fact]
+        public void A_reply_holding_the_word_method_reaches_its_caller()
+        {
+            Till.Use(true);
+            var guest = Till.NewGuest(0);
+            guest.Name = "method";
+
+            Assert.Equal("method", Till.ClientInfo(guest.Card).Name);
         }
     }
 }

@@ -61,8 +61,9 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
             try
             {
                 // The token comes from a response header, not the body, so the response stream is
-                // never read here.
-                _token = PostRequest(headers, parameters, "AuthenticateIIKO").Headers.Get("Token");
+                // never read here; the response is closed at once to free its connection.
+                using (var response = PostRequest(headers, parameters, "AuthenticateIIKO"))
+                    _token = response.Headers.Get("Token");
             }
             catch (WebException e)
             {

@@ -91,10 +91,10 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                 // the same socket.
                 _ws.OnMessage += (sender, e) =>
                 {
-                    // Messages carrying "method" are calls from the service and are answered
+                    // Messages with a "method" member are calls from the service and are answered
                     // through the JSON-RPC processor; everything else is treated as a reply to one
                     // of our own requests.
-                    if (e.Data.Contains("method"))
+                    if (JObject.Parse(e.Data)["method"] != null)
                     {
                         var id = Guid.NewGuid();
                         PluginContext.Log.Info("\n ************************************** \n " +
@@ -121,9 +121,10 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                                                "\n ************************************** \n ");
                         var data = e.Data;
                         var jObject = JObject.Parse(data);
-                        // A reply without a "result" or "id" field throws here, and the exception
-                        // is caught by the handler's caller rather than by the try block below.
-                        var callBackData = jObject["result"].Value<object>();
+                        // A reply without an "id" field throws here, and the exception is caught by
+                        // the handler's caller rather than by the try block below. An error reply
+                        // without a result is stored as a null result, so its caller stops waiting.
+                        var callBackData = jObject["result"]?.Value<object>();
                         var guid = jObject["id"].Value<string>();
                         ErrorResponseObj errMessage = null;
                         // When the reply has no error part, the lookup or deserialization throws
@@ -156,7 +157,7 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                             if (tryingCounter > 0)
                                 Thread.Sleep(100);
                             tryingCounter++;
-                            Tseh85Plugin.CallBackDataList.AddOrUpdate(Guid.Parse(guid), callBackData.ToString());
+                            Tseh85Plugin.CallBackDataList.AddOrUpdate(Guid.Parse(guid), callBackData?.ToString());
                             isAdded = Tseh85Plugin.CallBackDataList.Contains(Guid.Parse(guid));
                         } while (isAdded == false && tryingCounter < 10);
 
@@ -221,8 +222,8 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
             catch (Exception e)
             {
                 PluginContext.Log.Error($"Error in connection recovery {e}");
-                Tseh85Plugin.WebSocket = GetNewInstance();
                 IsConnected = false;
+                Tseh85Plugin.WebSocket = GetNewInstance();
             }
         }
 
@@ -419,6 +420,7 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                 if (instance.IsAlive)
                 {
                     PluginContext.Log.Info("Connection restored!");
+                    IsConnected = true;
                     Authorize();
                 }
                 else

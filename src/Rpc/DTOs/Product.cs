@@ -72,7 +72,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
         {
             // This and later lines use the primary component without a null check, so it must be
             // present.
-            Id = item.PrimaryComponent.Id;
+            Id = item.PrimaryComponent.Product.Id;
             Code = (item.PrimaryComponent != null) ? item.PrimaryComponent.Product.Number.ToString() : "";
             Name = ((item.PrimaryComponent != null && item.PrimaryComponent.Product != null) ? item.PrimaryComponent.Product.Name : "") + ((item.SecondaryComponent != null && item.SecondaryComponent.Product != null) ? " & " + item.SecondaryComponent.Product.Name : "");
             Price = item.Amount != 0 ? ((item.PrimaryComponent.ResultSum) + ((item.SecondaryComponent != null) ? item.SecondaryComponent.ResultSum : 0)) / item.Amount : (item.PrimaryComponent.ResultSum) + ((item.SecondaryComponent != null) ? item.SecondaryComponent.ResultSum : 0);

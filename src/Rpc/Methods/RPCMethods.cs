@@ -249,7 +249,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
                                 eOrder = PluginContext.Operations.GetOrderById(eOrder.Id);
                                 foreach (var itemPayment in eOrder.Payments)
                                 {
-                                    saveDict.Add(itemPayment.Type, itemPayment.Sum);
+                                    saveDict[itemPayment.Type] = saveDict.TryGetValue(itemPayment.Type, out var savedSum) ? savedSum + itemPayment.Sum : itemPayment.Sum;
 
                                     if (itemPayment.Type.Kind == PaymentTypeKind.Cash)
                                     {
@@ -392,10 +392,10 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
 
                 var doubleSelfServiceDeliveryDuration = Resto.Front.Api.PluginContext.Operations.GetFrontDeliverySettings().SelfServiceDeliveryDuration;
                 var totalMinutes = doubleSelfServiceDeliveryDuration.HasValue ? doubleSelfServiceDeliveryDuration.GetValueOrDefault().TotalMinutes : 15d;
-                deliveryDate.AddMinutes(totalMinutes);
+                deliveryDate = deliveryDate.AddMinutes(totalMinutes);
 
                 var deliveryOrderStub = session.CreateDeliveryOrder(number: null, whenOrderCreated: DateTime.Now, orderPhone: phone,
-                        deliveryAddress: null, whenDeliveryExpected: DateTime.Now, orderType: defaultOrderTypes, client: client,
+                        deliveryAddress: null, whenDeliveryExpected: deliveryDate, orderType: defaultOrderTypes, client: client,
                         orderedBy: null, whenDeliverySchedulingStarted: null, trySetDefaultKitchenSpecification: false);
 
                  session.ChangeOrderOriginName(OriginName, deliveryOrderStub);
@@ -650,6 +650,9 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
 
                     //Проверяет, есть ли у модификатора этот айтем в группе. if true, то надо добавить группу
                     var modifierGroup = groupModList.FirstOrDefault(x => x.Items.Any(y => y.Product.Id == productModifier.Id));
+                    //Модификаторы вне групп добавлены выше
+                    if (modifierGroup == null && simpleModList != null && simpleModList.Count > 0)
+                        continue;
                     if (modifierGroup == null)
                     {
                         var error = $"Didn't find modifier group of product (\"{product.Name}\") modifier \"{modifier.Name}\" in iiko by id ({modifGuid}).";
