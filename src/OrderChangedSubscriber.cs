@@ -40,7 +40,7 @@ namespace Resto.Front.Plugins.Brilenor
                 .Subscribe(x => OnOrderClosed(x.Entity));
             var orderChangedSubscriber2 = PluginContext.Notifications.OrderChanged
                 .Where(o => o.Entity.Status != OrderStatus.Closed && o.Entity.Status != OrderStatus.Deleted && Tseh85Plugin.CheckinCache.Contains(o.Entity.Id))
-                .Subscribe(x => OnOrderChanghed(x.Entity));
+                .Subscribe(x => OnOrderChanged(x.Entity));
             var paymentScreenSubscriber = PluginContext.Notifications
                 .NavigatingToPaymentScreen
                 .Subscribe(tuple => OnNavigatingToPaymentScreen(tuple.Item1, tuple.Item2, tuple.Item3, tuple.Item4, tuple.Item5));
@@ -380,7 +380,7 @@ namespace Resto.Front.Plugins.Brilenor
             }
         }
 
-        private void OnOrderChanghed(IOrder order)
+        private void OnOrderChanged(IOrder order)
         {
             // The filter guarantees that a check-in exists when the notification passes, but it
             // can still be removed before this line runs.

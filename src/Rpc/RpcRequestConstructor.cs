@@ -9,14 +9,14 @@ namespace Resto.Front.Plugins.Brilenor.Rpc
     /// </summary>
     class RpcRequestConstructor<T>
     {
-        public string RaedyJson { get; set; }
+        public string ReadyJson { get; set; }
         public Guid Id { get; set; }
 
         public RpcRequestConstructor(string method, T _params)
         {
             Id = Guid.NewGuid();
             JsonRpcStruct<T> req = new JsonRpcStruct<T>() { Jsonrpc = "2.0", Method = method, Params = _params, Id = Id.ToString() };
-            RaedyJson = JsonConvert.SerializeObject(req);
+            ReadyJson = JsonConvert.SerializeObject(req);
         }
     }
 

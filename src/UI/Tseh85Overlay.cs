@@ -58,7 +58,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
         /// The last card string read and when it was read. It is used to drop a repeated read of
         /// the same card within three seconds.
         /// </summary>
-        private KeyValuePair<string, DateTime> redadedCard;
+        private KeyValuePair<string, DateTime> lastReadCard;
 
         IProduct MegaProduct;
         KeyboardListener MegaListener;
@@ -306,13 +306,13 @@ namespace Resto.Front.Plugins.Brilenor.UI
                 // non-edit screen; each is removed first, so two edit screens in a row subscribe
                 // it once.
                 _listener.Clear();
-                _listener.NewText -= CardReaded;
-                _listener.NewText += CardReaded;
+                _listener.NewText -= CardRead;
+                _listener.NewText += CardRead;
                 if (MegaListener != null)
                 {
                     MegaListener.Clear();
-                    MegaListener.NewText -= MegaQrReaded;
-                    MegaListener.NewText += MegaQrReaded;
+                    MegaListener.NewText -= MegaQrRead;
+                    MegaListener.NewText += MegaQrRead;
                 }
                 
                 // Shows the client already checked in on this order. If that lookup fails, the
@@ -350,10 +350,10 @@ namespace Resto.Front.Plugins.Brilenor.UI
             }
             else
             {
-                _listener.NewText -= CardReaded;
+                _listener.NewText -= CardRead;
                 if (MegaListener != null)
                 {
-                    MegaListener.NewText -= MegaQrReaded;
+                    MegaListener.NewText -= MegaQrRead;
                 }
                 _currentOrder = null;
                 UiDispatcher.DispatcherCallback(() =>
@@ -397,7 +397,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
             }
         }
 
-        private void MegaQrReaded(object sender, NewStringEventArgs e)
+        private void MegaQrRead(object sender, NewStringEventArgs e)
         {
             // Acts only while an order is being edited and only when the scanned text contains the
             // configured promo code.
@@ -432,7 +432,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
 
         
 
-        private void CardReaded(object sender, NewStringEventArgs e)
+        private void CardRead(object sender, NewStringEventArgs e)
         {
             CheckClientInfoByCardNumber(e.Text);
         }
@@ -444,15 +444,15 @@ namespace Resto.Front.Plugins.Brilenor.UI
         {
             // A second read of the same card within 3 seconds returns true without a new request.
             // This covers both the key listener and the card dialog firing for one swipe.
-            if (redadedCard.Key == cardNumber)
+            if (lastReadCard.Key == cardNumber)
             {
-                if (redadedCard.Value.AddSeconds(3) > DateTime.Now)
+                if (lastReadCard.Value.AddSeconds(3) > DateTime.Now)
                 {
                     return true;
                 }
             }
 
-            redadedCard = new KeyValuePair<string, DateTime>(cardNumber, DateTime.Now);
+            lastReadCard = new KeyValuePair<string, DateTime>(cardNumber, DateTime.Now);
 
             if (_currentOrder != null)
             {
@@ -465,11 +465,11 @@ namespace Resto.Front.Plugins.Brilenor.UI
                 {
                     if (cardCode.Contains("."))
                     {
-                        var pices = cardCode.Split('.');
+                        var pieces = cardCode.Split('.');
                         bool rIdx = false;
-                        foreach (var raz in pices)
+                        foreach (var piece in pieces)
                         {
-                            if (Guid.TryParse(raz, out _))
+                            if (Guid.TryParse(piece, out _))
                             {
                                 rIdx = true; break;
                             }

@@ -210,7 +210,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
         
         /// <summary>
         /// Binds a new card to a phone number. The parameters go in the query string and in the
-        /// JSON body, through PostRequestWithQuerry. The service result is returned as is; only a
+        /// JSON body, through PostRequestWithQuery. The service result is returned as is; only a
         /// 401 is retried.
         /// </summary>
         public static ApiResponse RegisterNewClient(string phoneNumber, string newCard)
@@ -233,7 +233,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
                     {"CardGUID", newCard}
                 };
 
-                var response = PostRequestWithQuerry(headers, parameters, "cashdesk/client/card/new");
+                var response = PostRequestWithQuery(headers, parameters, "cashdesk/client/card/new");
                 var responsetext = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 var apiResponse = JsonConvert.DeserializeObject<ApiResponse>(responsetext);
 
@@ -280,7 +280,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
                     {"NewCardGUID", newCard }
                 };
 
-                var response = PostRequestWithQuerry(headers, parameters, "cashdesk/client/card/change");
+                var response = PostRequestWithQuery(headers, parameters, "cashdesk/client/card/change");
                 var responsetext = new StreamReader(response.GetResponseStream()).ReadToEnd();
                 var apiResponse = JsonConvert.DeserializeObject<ApiResponse>(responsetext);
 
@@ -778,7 +778,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
         /// Sends the same parameters twice, once in the query string and once as a JSON body.
         /// Unlike PostRequest, the body is always logged in full.
         /// </summary>
-        private static HttpWebResponse PostRequestWithQuerry(IDictionary<string, string> headers,
+        private static HttpWebResponse PostRequestWithQuery(IDictionary<string, string> headers,
             IDictionary<string, object> parameters, string requestMethod)
         {
             string prms = parameters.Count > 0 ? "?" + string.Join("&", parameters.Select(prm => prm.Key + "=" + Uri.EscapeDataString(prm.Value?.ToString() ?? ""))) : "";

@@ -551,13 +551,13 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                 if (isFullLogging)
                     PluginContext.Log.Info("\n ************************************** \n " + "IIKO=>" +
                                            Properties.Settings.Default.WebSocketServiceName + " " + method + ": \n " +
-                                           objRequest.RaedyJson + " \n ************************************** \n ");
+                                           objRequest.ReadyJson + " \n ************************************** \n ");
                 else
                     PluginContext.Log.Info("\n ************************************** \n " +
                                            $"IIKO=>{Properties.Settings.Default.WebSocketServiceName} {method}, requestId: {objRequest.Id}" +
                                            "\n ************************************** \n ");
 
-                _ws.Send(objRequest.RaedyJson);
+                _ws.Send(objRequest.ReadyJson);
                 return objRequest.Id;
             }
             catch (Exception e)
@@ -577,15 +577,15 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
         {
             try
             {
-                var startRequsetTime = DateTime.Now;
-                var callBackdata = string.Empty;
+                var startRequestTime = DateTime.Now;
+                var callBackData = string.Empty;
                 do
                 {
                     try
                     {
                         await Task.Delay(1000);
 
-                        if (Tseh85Plugin.CallBackDataList.TryGetById(guid, out callBackdata))
+                        if (Tseh85Plugin.CallBackDataList.TryGetById(guid, out callBackData))
                         {
                             PluginContext.Log.Info($"Callback {guid} received");
                             // The entry is removed once read, so each reply can be consumed by
@@ -598,18 +598,18 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                     {
                         PluginContext.Log.Error($"In DoWhile CallBackData: {e}");
                     }
-                } while (string.IsNullOrEmpty(callBackdata) &&
-                         startRequsetTime.AddSeconds(Properties.Settings.Default.WebSocketCallBackTimeOut) >
+                } while (string.IsNullOrEmpty(callBackData) &&
+                         startRequestTime.AddSeconds(Properties.Settings.Default.WebSocketCallBackTimeOut) >
                          DateTime.Now);
 
 
-                if (string.IsNullOrEmpty(callBackdata))
+                if (string.IsNullOrEmpty(callBackData))
                 {
                     PluginContext.Log.Error("WARNING: CallBackData is null");
                     return null;
                 }
 
-                return callBackdata;
+                return callBackData;
             }
             catch (Exception e)
             {

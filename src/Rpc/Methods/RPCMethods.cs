@@ -91,9 +91,9 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
                     }
 
                     //списываем доставку
-                    var removtype = PluginContext.Operations.GetActiveRemovalTypes().First(x => x.WriteoffType == WriteoffType.None);
+                    var removalType = PluginContext.Operations.GetActiveRemovalTypes().First(x => x.WriteoffType == WriteoffType.None);
                     if (order.Items.Where(x=>!x.Deleted).ToList().Count > 0)
-                        PluginContext.Operations.DeletePrintedOrderItems("Cancel online", WriteoffOptions.WithoutWriteoff(removtype), order, order.Items.Where(x=>!x.Deleted).ToList(), credentials);
+                        PluginContext.Operations.DeletePrintedOrderItems("Cancel online", WriteoffOptions.WithoutWriteoff(removalType), order, order.Items.Where(x=>!x.Deleted).ToList(), credentials);
                     order = PluginContext.Operations.GetOrderById(order.Id);
                     PluginContext.Operations.CancelNewDelivery(credentials, order as IDeliveryOrder, PluginContext.Operations.GetDeliveryCancelCauses().First(), "Cancel online");
 
@@ -216,7 +216,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
 
                     PluginContext.Log.Info($"ResultSum {eOrder.ResultSum}");
                     //закрываем заказ
-                    //always add a paymanet item in case of no payments
+                    //always add a payment item in case of no payments
                     if (eOrder.Payments == null || eOrder.Payments.Count == 0)
                     {
                         var ptype = PluginContext.Operations.GetActivePaymentTypes(Tseh85Plugin.AppPaymentProcessor).First();
