@@ -34,19 +34,19 @@ namespace Resto.Front.Plugins.Brilenor
             // notification for any of them is ignored.
             _closedOrderIds = PluginContext.Operations.GetOrders(false, false).Where(o => o.Status == OrderStatus.Closed).Select(o => o.Id).ToHashSet();
 
-            var orderChangedSubscriber = PluginContext.Notifications
+            var orderClosedSubscriber = PluginContext.Notifications
                 .OrderChanged
                 .Where(o => o.Entity.Status == OrderStatus.Closed || (o.Entity.Status == OrderStatus.Deleted && !_closedOrderIds.Contains(o.Entity.Id)))
                 .Subscribe(x => OnOrderClosed(x.Entity));
-            var orderChangedSubscriber2 = PluginContext.Notifications.OrderChanged
+            var orderChangedSubscriber = PluginContext.Notifications.OrderChanged
                 .Where(o => o.Entity.Status != OrderStatus.Closed && o.Entity.Status != OrderStatus.Deleted && Tseh85Plugin.CheckinCache.Contains(o.Entity.Id))
                 .Subscribe(x => OnOrderChanged(x.Entity));
             var paymentScreenSubscriber = PluginContext.Notifications
                 .NavigatingToPaymentScreen
                 .Subscribe(tuple => OnNavigatingToPaymentScreen(tuple.Item1, tuple.Item2, tuple.Item3, tuple.Item4, tuple.Item5));
 
+            _subscriptions.Add(orderClosedSubscriber);
             _subscriptions.Add(orderChangedSubscriber);
-            _subscriptions.Add(orderChangedSubscriber2);
             _subscriptions.Add(paymentScreenSubscriber);
         }
 

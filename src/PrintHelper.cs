@@ -41,15 +41,15 @@ namespace Resto.Front.Plugins.Brilenor
                 var posHost = PluginContext.Operations.GetHostTerminal();
                 // Only the first point of sale of this terminal is used; First throws when there
                 // is none, and the exception is caught and logged below.
-                var posName = PluginContext.Operations.GetHostTerminalPointsOfSale().First();
+                var pointOfSale = PluginContext.Operations.GetHostTerminalPointsOfSale().First();
                 // The shift number and open time are read from this session without a null check,
                 // so with no open session the receipt is not printed and the error is logged
                 // instead.
-                var openShiftCashRegisters = PluginContext.Operations.TryGetCafeSessionByCashRegister(posName.CashRegister);
+                var cafeSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(pointOfSale.CashRegister);
 
                 // One feed element is added twice to the document; XLinq clones an element that
                 // already has a parent, so both blank feeds appear.
-                var Feed = new XElement("np");
+                var feed = new XElement("np");
 
                 document.Add(
                              new XElement("line", new XAttribute("symbols", "*"))
@@ -75,7 +75,7 @@ namespace Resto.Front.Plugins.Brilenor
 
                 document.Add(
                             new XElement("pair",
-                            new XAttribute("left", string.Format("Касса: {0}", posName.CashRegister.Number)),
+                            new XAttribute("left", string.Format("Касса: {0}", pointOfSale.CashRegister.Number)),
                             new XAttribute("right", restaurant.Address ?? "")
                             )
                             );
@@ -83,14 +83,14 @@ namespace Resto.Front.Plugins.Brilenor
                 document.Add(
                             new XElement("pair",
                             new XAttribute("left", "Кассовая смена:"),
-                            new XAttribute("right", string.Format("{0}", openShiftCashRegisters.Number))
+                            new XAttribute("right", string.Format("{0}", cafeSession.Number))
                             )
                             );
 
                 document.Add(
                             new XElement("pair",
                             new XAttribute("left", "Кассовая смена открыта:"),
-                            new XAttribute("right", openShiftCashRegisters.OpenTime.ToString("dd.MM.yyyy HH:mm") ?? "")
+                            new XAttribute("right", cafeSession.OpenTime.ToString("dd.MM.yyyy HH:mm") ?? "")
                             )
                             );
 
@@ -101,7 +101,7 @@ namespace Resto.Front.Plugins.Brilenor
                             )
                             );
 
-                document.Add(Feed);
+                document.Add(feed);
 
                 document.Add(
                             new XElement("center", string.Format("Заказ № {0}", orderId))
@@ -209,7 +209,7 @@ namespace Resto.Front.Plugins.Brilenor
                             new XAttribute("right", totalAmount ?? "")
                             )
                             );
-                document.Add(Feed);
+                document.Add(feed);
                 document.Add(
                             new XElement("center", "ВСЕ СУММЫ В РУБЛЯХ"));
                 // Printing is the last step, so any earlier failure leaves nothing printed.

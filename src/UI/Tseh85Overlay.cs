@@ -148,7 +148,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
         /// The delegate is kept in a field so the garbage collector cannot collect it while native
         /// code still holds it as the hook callback.
         /// </summary>
-        private WinEventProc listener;
+        private WinEventProc winEventProc;
 
         private const string AppProcessName = "iikoFront.Net";
 
@@ -184,10 +184,10 @@ namespace Resto.Front.Plugins.Brilenor.UI
         public void StartListeningForWindowChanges()
         {
             
-            listener = new WinEventProc(EventCallback);
+            winEventProc = new WinEventProc(EventCallback);
             // Only EVENT_SYSTEM_MOVESIZEEND from the front process is listened for. The overlay
             // follows the window once a move or resize has finished, not while it is dragged.
-            winHook = SetWinEventHook(EVENT_SYSTEM_MOVESIZEEND, EVENT_SYSTEM_MOVESIZEEND, IntPtr.Zero, listener, iikoFrontProcess.Id, 0, WINEVENT_OUTOFCONTEXT);
+            winHook = SetWinEventHook(EVENT_SYSTEM_MOVESIZEEND, EVENT_SYSTEM_MOVESIZEEND, IntPtr.Zero, winEventProc, iikoFrontProcess.Id, 0, WINEVENT_OUTOFCONTEXT);
         }
 
         public void StopListeningForWindowChanges()
@@ -415,10 +415,10 @@ namespace Resto.Front.Plugins.Brilenor.UI
 
                             // A popup is shown for each modifier group that has items. A return of
                             // -1 means nothing was chosen, so nothing is stored.
-                            var rIdx = ChooserPopup.ShowPopup("Выберите модификатор", null, productNames);
-                            if (rIdx != -1)
+                            var chosenIndex = ChooserPopup.ShowPopup("Выберите модификатор", null, productNames);
+                            if (chosenIndex != -1)
                             {
-                                var prod = mod.Items[rIdx].Product;
+                                var prod = mod.Items[chosenIndex].Product;
                                 MegaKeyPresses.Add(new KeyValuePair<Guid, Guid>(_currentOrder.Id, prod.Id));
                                 PluginContext.Operations.AddNotificationMessage("Чтобы продукт по акции добавился, выйдите из окна редактирования.");
                             }
@@ -466,15 +466,15 @@ namespace Resto.Front.Plugins.Brilenor.UI
                     if (cardCode.Contains("."))
                     {
                         var pieces = cardCode.Split('.');
-                        bool rIdx = false;
+                        bool hasGuid = false;
                         foreach (var piece in pieces)
                         {
                             if (Guid.TryParse(piece, out _))
                             {
-                                rIdx = true; break;
+                                hasGuid = true; break;
                             }
                         }
-                        if (!rIdx)
+                        if (!hasGuid)
                         {
                             return false;
                         }

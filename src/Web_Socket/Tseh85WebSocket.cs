@@ -197,14 +197,14 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
         {
             try
             {
-                var instance = _instance._ws;
-                if (instance.IsAlive == false)
+                var socket = _instance._ws;
+                if (socket.IsAlive == false)
                 {
                     IsConnected = false;
                     PluginContext.Log.Info("Connection status to websocket: \'" + _url + "\'  = LOST");
                     PluginContext.Log.Info("Trying to reconnect...");
-                    instance.Connect();
-                    if (instance.IsAlive)
+                    socket.Connect();
+                    if (socket.IsAlive)
                     {
                         PluginContext.Log.Info("Connection restored!");
                         IsConnected = true;
@@ -412,12 +412,12 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
         {
             // Reconnects on demand before a guest lookup so the cashier gets an answer without
             // waiting for the timer.
-            var instance = _instance._ws;
-            if (instance.IsAlive == false)
+            var socket = _instance._ws;
+            if (socket.IsAlive == false)
             {
                 PluginContext.Log.Info("Trying to reconnect from GetClientInfo...");
-                instance.Connect();
-                if (instance.IsAlive)
+                socket.Connect();
+                if (socket.IsAlive)
                 {
                     PluginContext.Log.Info("Connection restored!");
                     IsConnected = true;

@@ -185,11 +185,11 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
                     {
                         if (order.DeliveryStatus == DeliveryStatus.New)
                         {
-                            var _ol = eOrder.Items.Where(i => i.Status == OrderItemStatus.PrintedNotCooking || i.Status == OrderItemStatus.Added).Select(i => i as IOrderCookingItem).ToList();
+                            var cookingItems = eOrder.Items.Where(i => i.Status == OrderItemStatus.PrintedNotCooking || i.Status == OrderItemStatus.Added).Select(i => i as IOrderCookingItem).ToList();
 
-                            if (_ol.Any())
+                            if (cookingItems.Any())
                             {
-                                PluginContext.Operations.PrintOrderItems(credentials, eOrder, _ol.AsReadOnly());
+                                PluginContext.Operations.PrintOrderItems(credentials, eOrder, cookingItems.AsReadOnly());
                                 eOrder = PluginContext.Operations.GetOrderById(eOrder.Id);
                             }
                         }
@@ -390,8 +390,8 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
 
                 #region Order
 
-                var doubleSelfServiceDeliveryDuration = Resto.Front.Api.PluginContext.Operations.GetFrontDeliverySettings().SelfServiceDeliveryDuration;
-                var totalMinutes = doubleSelfServiceDeliveryDuration.HasValue ? doubleSelfServiceDeliveryDuration.GetValueOrDefault().TotalMinutes : 15d;
+                var selfServiceDeliveryDuration = Resto.Front.Api.PluginContext.Operations.GetFrontDeliverySettings().SelfServiceDeliveryDuration;
+                var totalMinutes = selfServiceDeliveryDuration.HasValue ? selfServiceDeliveryDuration.GetValueOrDefault().TotalMinutes : 15d;
                 deliveryDate = deliveryDate.AddMinutes(totalMinutes);
 
                 var deliveryOrderStub = session.CreateDeliveryOrder(number: null, whenOrderCreated: DateTime.Now, orderPhone: phone,
