@@ -60,7 +60,7 @@ namespace Resto.Front.Plugins.Brilenor
                 ProductsList.Add(new Product(product));
             }
 
-            PluginContext.Log.Info($"Products list count = {ProductsList.Count()}");
+            PluginContext.Log.Info($"Products list count = {ProductsList.Count}");
         }
 
 

@@ -90,14 +90,14 @@ namespace Resto.Front.Plugins.Brilenor
                 document.Add(
                             new XElement("pair",
                             new XAttribute("left", "Кассовая смена открыта:"),
-                            new XAttribute("right", cafeSession.OpenTime.ToString("dd.MM.yyyy HH:mm") ?? "")
+                            new XAttribute("right", cafeSession.OpenTime.ToString("dd.MM.yyyy HH:mm"))
                             )
                             );
 
                 document.Add(
                             new XElement("pair",
                             new XAttribute("left", "Дата:"),
-                            new XAttribute("right", DateTime.Now.ToString("dd.MM.yyyy HH:mm") ?? "")
+                            new XAttribute("right", DateTime.Now.ToString("dd.MM.yyyy HH:mm"))
                             )
                             );
 
@@ -130,8 +130,8 @@ namespace Resto.Front.Plugins.Brilenor
 
                     cells.Add(new XElement("ct", el.Name ?? ""));
                     cells.Add(new XElement("ct", quantity + " шт х"));
-                    cells.Add(new XElement("ct", price ?? ""));
-                    cells.Add(new XElement("ct", sum ?? ""));
+                    cells.Add(new XElement("ct", price));
+                    cells.Add(new XElement("ct", sum));
                     if (el.Modifiers != null && el.Modifiers.Count > 0)
                     {
                         foreach (var el2 in el.Modifiers)
@@ -144,8 +144,8 @@ namespace Resto.Front.Plugins.Brilenor
                             // price times its own quantity.
                             cells.Add(new XElement("ct", "\t-" + el2.Name));
                             cells.Add(new XElement("ct", quantity2 + " шт х"));
-                            cells.Add(new XElement("ct", price2 ?? ""));
-                            cells.Add(new XElement("ct", sum2 ?? ""));
+                            cells.Add(new XElement("ct", price2));
+                            cells.Add(new XElement("ct", sum2));
                         }
                     }
                 }
@@ -172,11 +172,11 @@ namespace Resto.Front.Plugins.Brilenor
 
                 foreach (var payment in typePayments)
                 {
-                    var sumPayment = ((decimal)payment.Sum).ToString("#,##0.00", AmountCulture).Replace(",", ".");
+                    var sumPayment = payment.Sum.ToString("#,##0.00", AmountCulture).Replace(",", ".");
                     document.Add(
                             new XElement("pair",
-                            new XAttribute("left", payment.PaymentTypeKind == WebApiClient.Dto.ApiPaymentType.Cash ? "Наличные" : "Банковская карта" ?? ""),
-                            new XAttribute("right", sumPayment ?? "")
+                            new XAttribute("left", payment.PaymentTypeKind == WebApiClient.Dto.ApiPaymentType.Cash ? "Наличные" : "Банковская карта"),
+                            new XAttribute("right", sumPayment)
                             )
                             );
                 }
@@ -185,11 +185,11 @@ namespace Resto.Front.Plugins.Brilenor
                 // no bonus line, but negative points still lower the total.
                 if (points > 0)
                 {
-                    var sumBonus = ((decimal)points).ToString("#,##0.00", AmountCulture).Replace(",", ".");
+                    var sumBonus = points.ToString("#,##0.00", AmountCulture).Replace(",", ".");
                     document.Add(
                         new XElement("pair",
                         new XAttribute("left", "Бонусами"),
-                        new XAttribute("right", sumBonus ?? "")
+                        new XAttribute("right", sumBonus)
                         )
                         );
                 }
@@ -198,7 +198,7 @@ namespace Resto.Front.Plugins.Brilenor
                 // as one rouble; it is not taken from the product lines, so it matches the item
                 // sums only if the callers pass matching data. With payments of 300 and 150 and 50
                 // points it prints 500.00.
-                var totalAmount = ((decimal)(typePayments.Sum(x => x.Sum) + points)).ToString("#,##0.00", AmountCulture).Replace(",", ".");
+                var totalAmount = (typePayments.Sum(x => x.Sum) + points).ToString("#,##0.00", AmountCulture).Replace(",", ".");
                 document.Add(
                             new XElement("line", new XAttribute("symbols", "-"))
                             );
@@ -206,7 +206,7 @@ namespace Resto.Front.Plugins.Brilenor
                 document.Add(
                             new XElement("pair",
                             new XAttribute("left", "ИТОГО:"),
-                            new XAttribute("right", totalAmount ?? "")
+                            new XAttribute("right", totalAmount)
                             )
                             );
                 document.Add(feed);

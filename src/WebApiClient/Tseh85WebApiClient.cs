@@ -436,8 +436,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
 
             // Only product items that are not deleted are sent. Other item kinds are filtered out
             // by the type check.
-            var products = order.Items.ToList()
-                .Where(i => i is IOrderProductItem).Select(i => i as IOrderProductItem)
+            var products = order.Items.OfType<IOrderProductItem>()
                 .Where(p => !p.Deleted);
 
             var tseh85Products = new List<ApiProduct>();
@@ -552,15 +551,12 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient
                     }
                 );
             }
-            
-            order.Payments.ToList();
 
             parameters.Add("Price", order.ResultSum);
             parameters.Add("TypePayments", tseh85PaymentsList);
             parameters.Add("Points", checkin.PointsToSpend);
 
-            var products = order.Items.ToList()
-                .Where(i => i is IOrderProductItem).Select(i => i as IOrderProductItem)
+            var products = order.Items.OfType<IOrderProductItem>()
                 .Where(p => !p.Deleted);
 
             var tseh85Products = new List<ApiProduct>();

@@ -45,7 +45,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
         public Product(IOrderProductItem item)
         {
             Id = item.Product.Id;
-            Code = item.Product.Number.ToString();
+            Code = item.Product.Number;
             Name = item.Product.Name;
             // Unit price from the line total, for example 300 over 2 gives 150. A zero amount
             // falls back to the total so it never divides by zero.
@@ -53,7 +53,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
             Quantity = item.Amount;
             if (item.Product.Category != null)
             {
-                Catalog = new Catalog(item.Product.Category.Name.ToString(), item.Product.Category.Id.ToString());
+                Catalog = new Catalog(item.Product.Category.Name, item.Product.Category.Id.ToString());
             }
             // Always an empty list rather than null, so "modifiers" is written even when the line
             // has none.
@@ -73,13 +73,13 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
             // This and later lines use the primary component without a null check, so it must be
             // present.
             Id = item.PrimaryComponent.Product.Id;
-            Code = (item.PrimaryComponent != null) ? item.PrimaryComponent.Product.Number.ToString() : "";
+            Code = (item.PrimaryComponent != null) ? item.PrimaryComponent.Product.Number : "";
             Name = ((item.PrimaryComponent != null && item.PrimaryComponent.Product != null) ? item.PrimaryComponent.Product.Name : "") + ((item.SecondaryComponent != null && item.SecondaryComponent.Product != null) ? " & " + item.SecondaryComponent.Product.Name : "");
             Price = item.Amount != 0 ? ((item.PrimaryComponent.ResultSum) + ((item.SecondaryComponent != null) ? item.SecondaryComponent.ResultSum : 0)) / item.Amount : (item.PrimaryComponent.ResultSum) + ((item.SecondaryComponent != null) ? item.SecondaryComponent.ResultSum : 0);
             Quantity = item.Amount;
             if (item.PrimaryComponent.Product.Category != null)
             {
-                Catalog = new Catalog(item.PrimaryComponent.Product.Category.Name.ToString(), item.PrimaryComponent.Product.Category.Id.ToString());
+                Catalog = new Catalog(item.PrimaryComponent.Product.Category.Name, item.PrimaryComponent.Product.Category.Id.ToString());
             }
             Modifiers = new List<Modifier>();
             foreach (IOrderModifierItem modifier in item.CommonModifiers)
@@ -95,13 +95,13 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
         {
             const int count = 1;
             Id = item.Service.Id;
-            Code = item.Service.Number.ToString();
+            Code = item.Service.Number;
             Name = item.Service.Name;
             Price = item.ResultSum;
             Quantity = count;
             if (item.Service.Category != null)
             {
-                Catalog = new Catalog(item.Service.Category.Name.ToString(), item.Service.Category.Id.ToString());
+                Catalog = new Catalog(item.Service.Category.Name, item.Service.Category.Id.ToString());
             }
         }
 
@@ -161,7 +161,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
             if (Tseh85Plugin.IsWorksViaWebSocket)
             {
                 Id = item.Product.Id;
-                Code = item.Product.Number.ToString();
+                Code = item.Product.Number;
             }
             else
             {
@@ -174,7 +174,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
             Quantity = item.Amount;
             if (item.Product.Category != null)
             {
-                Catalog = new Catalog(item.Product.Category.Name.ToString(), item.Product.Category.Id.ToString());
+                Catalog = new Catalog(item.Product.Category.Name, item.Product.Category.Id.ToString());
             }
         }
 
@@ -183,7 +183,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
             if (Tseh85Plugin.IsWorksViaWebSocket)
             {
                 Id = product.Id;
-                Code = product.Number.ToString();
+                Code = product.Number;
             }
             else
             {

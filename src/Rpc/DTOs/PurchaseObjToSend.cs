@@ -44,7 +44,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.DTOs
             ClientId = clientId;
             Points = points;
             // A null flag is sent as 0.
-            OrderFlag = orderFlag == null ? 0 : (int)orderFlag;
+            OrderFlag = orderFlag ?? 0;
             // The cast drops the fraction, for example 99.90 becomes 99.
             Price = (int)order.ResultSum;
 

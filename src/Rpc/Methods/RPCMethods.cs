@@ -463,7 +463,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
 
                 var externalPointsPayment = 0;
 
-                if (inputObj.TypePayments != null && inputObj.TypePayments.Count() > 0)
+                if (inputObj.TypePayments != null && inputObj.TypePayments.Count > 0)
                 {
                     foreach (var typePayment in inputObj.TypePayments)
                     {
@@ -473,7 +473,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
                             {
                                 paymentType = PluginContext.Operations.GetActivePaymentTypes(Tseh85Plugin.AppPaymentProcessor).First();
                             }
-                            catch (Exception ex)
+                            catch (Exception)
                             {
                                 throw new Exception($"Payment type not found by name {Settings.Default.PaymentName}, it was paid from the mobile application {points} by card and {points} by points");
                             }
@@ -498,7 +498,7 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
                         {
                             paymentType = PluginContext.Operations.GetActivePaymentTypes(Tseh85Plugin.AppPaymentProcessor).First();
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             throw new Exception($"Payment type not found by name {Settings.Default.PaymentName}, it was paid from the mobile application {points} by points");
                         }

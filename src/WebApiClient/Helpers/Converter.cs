@@ -17,16 +17,15 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient.Helpers
             // A product without a category is sent with a null Catalog rather than failing.
             if (product.Category != null)
             {
-                catalog = new Rpc.DTOs.Catalog(product.Category.Name.ToString(), product.Category.Id.ToString());
+                catalog = new Rpc.DTOs.Catalog(product.Category.Name, product.Category.Id.ToString());
             }
-            var apiProduct = new ApiProduct
+            return new ApiProduct
             {
                 Code = product.Id.ToString(),
                 Name = product.Name,
                 Price = product.Price,
                 Catalog = catalog,
             };
-            return apiProduct;
         }
 
         /// <summary>
@@ -38,7 +37,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient.Helpers
             Rpc.DTOs.Catalog catalog = null;
             if (product.Product.Category != null)
             {
-                catalog = new Rpc.DTOs.Catalog(product.Product.Category.Name.ToString(), product.Product.Category.Id.ToString());
+                catalog = new Rpc.DTOs.Catalog(product.Product.Category.Name, product.Product.Category.Id.ToString());
             }
             var apiProduct = new ApiProduct
             {
@@ -70,9 +69,9 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient.Helpers
             Rpc.DTOs.Catalog catalog = null;
             if (product.Product.Category != null)
             {
-                catalog = new Rpc.DTOs.Catalog(product.Product.Category.Name.ToString(), product.Product.Category.Id.ToString());
+                catalog = new Rpc.DTOs.Catalog(product.Product.Category.Name, product.Product.Category.Id.ToString());
             }
-            var apiProduct = new ApiProduct
+            return new ApiProduct
             {
                 Code = product.Product.Id.ToString(),
                 Name = product.Product.Name,
@@ -80,7 +79,6 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient.Helpers
                 Quantity = product.Amount,
                 Catalog = catalog,
             };
-            return apiProduct;
         }
     }
 }
