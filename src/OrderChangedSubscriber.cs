@@ -26,7 +26,7 @@ namespace Resto.Front.Plugins.Brilenor
         private readonly AppPaymentProcessor _appProcessor;
         private readonly Dictionary<Guid, int> _previousState = new Dictionary<Guid, int>();
 
-        public OrderChangedSubscriber(ref PaymentProcessor paymentProcessor, ref AppPaymentProcessor appPaymentProcessor)
+        public OrderChangedSubscriber(PaymentProcessor paymentProcessor, AppPaymentProcessor appPaymentProcessor)
         {
             _processor = paymentProcessor;
             _appProcessor = appPaymentProcessor;
@@ -80,7 +80,7 @@ namespace Resto.Front.Plugins.Brilenor
                 // category is removed and nothing is sent to the loyalty service.
                 if (!Tseh85Plugin.CheckinCache.TryGetById(order.Id, out var checkin))
                 {
-                    var products = order.Items.ToList().Where(i => i is IOrderProductItem).Select(i => i as IOrderProductItem).Where(p => p.Product.Category?.Name == "Промо").ToList();
+                    var products = order.Items.OfType<IOrderProductItem>().Where(p => p.Product.Category?.Name == "Промо").ToList();
 
                     PluginContext.Log.Info("There is no check-in in the order, we start the process of deleting Promo products ");
 
@@ -102,14 +102,14 @@ namespace Resto.Front.Plugins.Brilenor
                         var productsName = new System.Text.StringBuilder();
                         products.ForEach(p => productsName.AppendLine(p.Product.Name));
 
-                        MessagePopup.ShowPopup($"Гость не может принять участие в данной акции.\nПозиции: {productsName.ToString()}будут удалены из заказа.", "Внимание!!!");
+                        MessagePopup.ShowPopup($"Гость не может принять участие в данной акции.\nПозиции: {productsName}будут удалены из заказа.", "Внимание!!!");
                     }
 
                     PluginContext.Log.Info($"Order {order.Number} will not be sent, there was no card binding");
                     return;
                 }
 
-                var response = new ApiCheckResponse();
+                ApiCheckResponse response;
 
                 if (Tseh85Plugin.IsWorksViaWebSocket)
                 {
@@ -132,8 +132,7 @@ namespace Resto.Front.Plugins.Brilenor
                         order = operations.GetOrderById(order.Id);
                     }
 
-                    var items = order.Items.ToList();
-                    var products = items.Where(i => i is IOrderProductItem).Select(i => i as IOrderProductItem).Where(p => p.Product.Category?.Name == "Промо").ToList();
+                    var products = order.Items.OfType<IOrderProductItem>().Where(p => p.Product.Category?.Name == "Промо").ToList();
 
                     if (products.Any())
                     {
@@ -193,7 +192,7 @@ namespace Resto.Front.Plugins.Brilenor
                             var discountPercents = checkin.ClientInfo.Discount.Value;
                             // The discount is the percentage of EmployeePrice, capped at Limit;
                             // for example, a 1000 price at 20% with a limit of 150 gives 150.
-                            var discountValue = Math.Min((decimal)response.EmployeePrice * discountPercents / 100, discountLimit);
+                            var discountValue = Math.Min(response.EmployeePrice * discountPercents / 100, discountLimit);
 
                             // A zero or negative result adds no discount at all.
                             if (discountValue > decimal.Zero)
@@ -206,7 +205,7 @@ namespace Resto.Front.Plugins.Brilenor
                             }
                         }
                     }
-                };
+                }
 
                 // Prepaid card and points payments are applied only for current orders; other
                 // order types keep the check-in unchanged, and a check-in the staff branch above
@@ -284,15 +283,11 @@ namespace Resto.Front.Plugins.Brilenor
                 // instead.
                 if (Tseh85Plugin.CheckinCache.TryGetById(order.Id, out checkin) && checkin.ClientInfo.GreenMode == true)
                 {
-                    var chequeAdditionalInfo = new ChequeAdditionalInfo(false, null, checkin.ClientInfo.Email, null);
-
-                    context.ChequeAdditionalInfo = chequeAdditionalInfo;
+                    context.ChequeAdditionalInfo = new ChequeAdditionalInfo(false, null, checkin.ClientInfo.Email, null);
                 }
                 else
                 {
-                    var chequeAdditionalInfo = new ChequeAdditionalInfo(true, null, null, null);
-
-                    context.ChequeAdditionalInfo = chequeAdditionalInfo;
+                    context.ChequeAdditionalInfo = new ChequeAdditionalInfo(true, null, null, null);
                 }
             }
             catch (Exception e)
@@ -343,7 +338,7 @@ namespace Resto.Front.Plugins.Brilenor
 
                             string clientId = Tseh85Plugin.PurchaseClientsIdsCache.GetById(order.Id);
 
-                            var response = new ApiResponse();
+                            ApiResponse response;
 
                             if (Tseh85Plugin.IsWorksViaWebSocket)
                             {
@@ -431,7 +426,7 @@ namespace Resto.Front.Plugins.Brilenor
             var task = new Task(
                 () =>
                 {
-                    var response = new ApiResponse();
+                    ApiResponse response;
 
                     if (Tseh85Plugin.IsWorksViaWebSocket)
                     {

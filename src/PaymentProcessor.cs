@@ -86,7 +86,6 @@ namespace Resto.Front.Plugins.Brilenor
 					case 1:
 						PluginContext.Log.Info("Delete linked card.");
 						Tseh85Plugin.CheckinCache.Remove(orderId);
-						currentCheckin = null;
 						// After the linked card is removed the method returns without a payment
 						// check, so a later Pay fails for lack of a check-in.
 						return;
@@ -138,7 +137,7 @@ namespace Resto.Front.Plugins.Brilenor
 						currentCheckin.ClientInfo = client;
 					}
 				}
-				catch (System.Net.WebException e)
+				catch (System.Net.WebException)
 				{
 					PluginContext.Log.Warn("There is no connection to the server. Operation aborted");
 					throw new PaymentActionFailedException($"Нет связи с сервером. Оплата невозможна!");
@@ -171,7 +170,7 @@ namespace Resto.Front.Plugins.Brilenor
 			currentCheckin.PointsToSpend = input;
 
 			// проверка, получение из сервера информации о покупке и текущем статусе
-			var checkPurchaseResponse = new ApiCheckResponse();
+			ApiCheckResponse checkPurchaseResponse;
 			if (Tseh85Plugin.IsWorksViaWebSocket)
 			{
 				checkPurchaseResponse = new ApiCheckResponse(Tseh85Plugin.WebSocket.CheckPurchase(currentCheckin, order));
@@ -216,7 +215,7 @@ namespace Resto.Front.Plugins.Brilenor
 
 			PluginContext.Log.Warn("Get checkin object from cache:\n" + JsonConvert.SerializeObject(checkin, Formatting.Indented));
 
-			var purchase = new ApiResponse();
+			ApiResponse purchase;
 			if (Tseh85Plugin.IsWorksViaWebSocket)
 			{
 				purchase = Tseh85Plugin.WebSocket.AddPurchase(checkin, order);
@@ -276,7 +275,7 @@ namespace Resto.Front.Plugins.Brilenor
 				if (Tseh85Plugin.PurchaseClientsIdsCache.Contains(orderId.Value))
 				{
 					var id = Tseh85Plugin.PurchaseClientsIdsCache.GetById(orderId.Value);
-					var cancelResponse = new ApiResponse();
+					ApiResponse cancelResponse;
 					if (Tseh85Plugin.IsWorksViaWebSocket)
 					{
 						cancelResponse = Tseh85Plugin.WebSocket.CancelPurchase(id);
@@ -311,7 +310,7 @@ namespace Resto.Front.Plugins.Brilenor
 				if (Tseh85Plugin.PurchaseClientsIdsCache.Contains(orderId.Value))
 				{
 					var id = Tseh85Plugin.PurchaseClientsIdsCache.GetById(orderId.Value);
-					var cancelResponse = new ApiResponse();
+					ApiResponse cancelResponse;
 					if (Tseh85Plugin.IsWorksViaWebSocket)
 					{
 						cancelResponse = Tseh85Plugin.WebSocket.CancelPurchase(id);
@@ -345,9 +344,7 @@ namespace Resto.Front.Plugins.Brilenor
 			if (!Tseh85Plugin.CheckinCache.Contains(order.Id))
 			{
 				var promoPositions = order.Items
-					.ToList()
-					.Where(i => i is IOrderProductItem)
-					.Select(i => i as IOrderProductItem)
+					.OfType<IOrderProductItem>()
 					.Where(p => p.Product.Category?.Name == "Промо")
 					.ToList();
 
@@ -370,7 +367,7 @@ namespace Resto.Front.Plugins.Brilenor
 				{
 					var products = new System.Text.StringBuilder();
 					promoPositions.ForEach(p => products.AppendLine(p.Product.Name));
-					MessagePopup.ShowPopup("Гость не может принять участие в данной акции.\nПозиции: " + products.ToString() + " будут удалены из заказа.", "Внимание!!!");
+					MessagePopup.ShowPopup("Гость не может принять участие в данной акции.\nПозиции: " + products + " будут удалены из заказа.", "Внимание!!!");
 				}
 
 				throw new PaymentActionCancelledException();
@@ -379,7 +376,7 @@ namespace Resto.Front.Plugins.Brilenor
 			int pointsToSpend = Tseh85Plugin.CheckinCache.GetById(order.Id).PointsToSpend;
 			// The payment sum is set to the number of points, one point per currency unit, for
 			// example 150 points making a payment of 150.
-			operations.ChangePaymentItemSum((decimal)pointsToSpend, pointsToSpend, pointsToSpend, paymentItem, order, operations.GetCredentials());
+			operations.ChangePaymentItemSum(pointsToSpend, pointsToSpend, pointsToSpend, paymentItem, order, operations.GetCredentials());
 		}
 
 		//метод вызывается после того, как была отредактирована сумма оплаты, но ещё не был завершён выбор способа оплаты
@@ -398,7 +395,7 @@ namespace Resto.Front.Plugins.Brilenor
 				if (Tseh85Plugin.PurchaseClientsIdsCache.Contains(orderId.Value))
 				{
 					var id = Tseh85Plugin.PurchaseClientsIdsCache.GetById(orderId.Value);
-					var cancelResponse = new ApiResponse();
+					ApiResponse cancelResponse;
 					if (Tseh85Plugin.IsWorksViaWebSocket)
 					{
 						cancelResponse = Tseh85Plugin.WebSocket.CancelPurchase(id);
@@ -464,7 +461,7 @@ namespace Resto.Front.Plugins.Brilenor
 					return;
 				}
 				// Проверка чтения сканера как GUID транмат. см нотации формата GUID.
-				if (Guid.TryParse(e.Text.Substring(0,36), out Guid guid))
+				if (Guid.TryParse(e.Text.Substring(0,36), out _))
 				{
 					PluginContext.Log.Info("Line read " + e.Text);
 					// The full text, suffix included, is stored upper-cased, and the waiting

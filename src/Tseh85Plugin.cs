@@ -197,9 +197,7 @@ namespace Resto.Front.Plugins.Brilenor
 
             var buttons = new Buttons(listener);
             _subscriptions.Add(buttons);
-            // Both processors are passed by ref. AppPaymentProcessor is the static field, so the
-            // subscriber receives a reference to the shared field itself.
-            var subscriber = new OrderChangedSubscriber(ref tseh85PaymentProcessor, ref AppPaymentProcessor);
+            var subscriber = new OrderChangedSubscriber(tseh85PaymentProcessor, AppPaymentProcessor);
             _subscriptions.Add(subscriber);
             var tseh85Overlay = new Tseh85Overlay(listener);
             _subscriptions.Add(tseh85Overlay);

@@ -91,7 +91,7 @@ namespace Brilenor.Tests
             Tseh85Plugin.AppPaymentTypes = PluginContext.Operations.GetActivePaymentTypes(Tseh85Plugin.AppPaymentProcessor).ToList();
             Tseh85Plugin.CardPaymentsGuids.Add(Guid.Parse(settings.CardPaymentsGuids));
             new Buttons(Listener);
-            new OrderChangedSubscriber(ref processor, ref Tseh85Plugin.AppPaymentProcessor);
+            new OrderChangedSubscriber(processor, Tseh85Plugin.AppPaymentProcessor);
 
             Tseh85Plugin.IsWorksViaWebSocket = true;
             Tseh85Plugin.WebSocket = Tseh85WebSocket.GetInstance();

@@ -40,8 +40,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
     /// </summary>
     internal struct ChooserOption
     {
-        private string _label;
-        public string Label { get => this._label; set => this._label = value; }
+        public string Label { get; set; }
         public int Index;
     }
 

@@ -457,15 +457,14 @@ namespace Resto.Front.Plugins.Brilenor.UI
             if (_currentOrder != null)
             {
 
-                string cardCode = cardNumber;
                 // Accepted card formats: 36 or more characters with a dot, where at least one
                 // dot-separated piece parses as a Guid, or exactly 36 characters that parse as a
                 // Guid. Anything else is rejected with false.
-                if (cardCode.Length >= 36)
+                if (cardNumber.Length >= 36)
                 {
-                    if (cardCode.Contains("."))
+                    if (cardNumber.Contains("."))
                     {
-                        var pieces = cardCode.Split('.');
+                        var pieces = cardNumber.Split('.');
                         bool hasGuid = false;
                         foreach (var piece in pieces)
                         {
@@ -481,11 +480,11 @@ namespace Resto.Front.Plugins.Brilenor.UI
                     }
                     else
                     {
-                        if (cardCode.Length >= 37)
+                        if (cardNumber.Length >= 37)
                         {
                             return false;
                         }
-                        if (!Guid.TryParse(cardCode.Substring(0, 36), out _))
+                        if (!Guid.TryParse(cardNumber.Substring(0, 36), out _))
                         {
                             return false;
                         }

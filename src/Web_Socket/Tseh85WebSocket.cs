@@ -119,8 +119,7 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                                                Properties.Settings.Default.WebSocketServiceName +
                                                "=>IIKO : \n ************************************** \n " + e.Data +
                                                "\n ************************************** \n ");
-                        var data = e.Data;
-                        var jObject = JObject.Parse(data);
+                        var jObject = JObject.Parse(e.Data);
                         // A reply without an "id" field throws here, and the exception is caught by
                         // the handler's caller rather than by the try block below. An error reply
                         // without a result is stored as a null result, so its caller stops waiting.
@@ -339,17 +338,11 @@ namespace Resto.Front.Plugins.Brilenor.Web_Socket
                 var skipProds = 0;
                 for (var i = 1; i <= count; i++)
                 {
-                    messageId = Guid.Empty;
                     var takeProds = _productsCountInRequest;
                     // The last batch takes the remainder; in the example that is 25 - 2*10 = 5
                     // products.
                     if (i == count)
-                    {
-                        if (Nomenclature.ProductsList.Count < count * _productsCountInRequest)
-                            takeProds = Nomenclature.ProductsList.Count - ((count - 1) * _productsCountInRequest);
-                        else
-                            takeProds = Nomenclature.ProductsList.Count - (count - 1) * _productsCountInRequest;
-                    }
+                        takeProds = Nomenclature.ProductsList.Count - (count - 1) * _productsCountInRequest;
 
                     PluginContext.Log.Info($"Sending {takeProds} products.");
                     var objToSend = new NomenclatureObjToSend(Token,

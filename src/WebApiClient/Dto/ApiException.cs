@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace Resto.Front.Plugins.Brilenor.WebApiClient.Dto
 {
@@ -28,9 +27,7 @@ namespace Resto.Front.Plugins.Brilenor.WebApiClient.Dto
 
         public override string ToString()
         {
-            var sb = new StringBuilder();
-            sb.AppendLine(Error);
-            return ($"{sb?.ToString()}{base.ToString()}");
+            return $"{Error}{Environment.NewLine}{base.ToString()}";
         }
     }
 }
