@@ -119,33 +119,33 @@ namespace Resto.Front.Plugins.Brilenor
                     new XElement("ct", "Сумма"),
                     new XElement("linecell")
                 };
-                foreach (var el in products)
+                foreach (var product in products)
                 {
-                    var quantity = el.Quantity.ToString().Replace(",", ".");
-                    var price = el.Price.ToString().Replace(",", ".");
+                    var quantity = product.Quantity.ToString().Replace(",", ".");
+                    var price = product.Price.ToString().Replace(",", ".");
                     // The line total is Price × Quantity computed here, not read from the order,
                     // so it carries the full decimal precision of the product; a comma decimal
                     // separator from the current culture is turned into a point.
-                    var sum = (el.Price * el.Quantity).ToString().Replace(",", ".");
+                    var sum = (product.Price * product.Quantity).ToString().Replace(",", ".");
 
-                    cells.Add(new XElement("ct", el.Name ?? ""));
+                    cells.Add(new XElement("ct", product.Name ?? ""));
                     cells.Add(new XElement("ct", quantity + " шт х"));
                     cells.Add(new XElement("ct", price));
                     cells.Add(new XElement("ct", sum));
-                    if (el.Modifiers != null && el.Modifiers.Count > 0)
+                    if (product.Modifiers != null && product.Modifiers.Count > 0)
                     {
-                        foreach (var el2 in el.Modifiers)
+                        foreach (var modifier in product.Modifiers)
                         {
-                            var quantity2 = el2.Quantity.ToString().Replace(",", ".");
-                            var price2 = el2.Price.ToString().Replace(",", ".");
-                            var sum2 = (el2.Price * el2.Quantity).ToString().Replace(",", ".");
+                            var modifierQuantity = modifier.Quantity.ToString().Replace(",", ".");
+                            var modifierPrice = modifier.Price.ToString().Replace(",", ".");
+                            var modifierSum = (modifier.Price * modifier.Quantity).ToString().Replace(",", ".");
                             // Modifier rows are indented with a tab and a dash so they read as
                             // belonging to the product above; a modifier row's sum is its own
                             // price times its own quantity.
-                            cells.Add(new XElement("ct", "\t-" + el2.Name));
-                            cells.Add(new XElement("ct", quantity2 + " шт х"));
-                            cells.Add(new XElement("ct", price2));
-                            cells.Add(new XElement("ct", sum2));
+                            cells.Add(new XElement("ct", "\t-" + modifier.Name));
+                            cells.Add(new XElement("ct", modifierQuantity + " шт х"));
+                            cells.Add(new XElement("ct", modifierPrice));
+                            cells.Add(new XElement("ct", modifierSum));
                         }
                     }
                 }

@@ -404,10 +404,10 @@ namespace Resto.Front.Plugins.Brilenor.UI
             if (_currentOrder != null && e.Text.Contains(Settings.Default.MegaPromoCode))
             {
                 PluginContext.Log.Info("Line read " + e.Text);
-                var modgroup = PluginContext.Operations.GetGroupModifiers(MegaProduct, null);
+                var groupModifiers = PluginContext.Operations.GetGroupModifiers(MegaProduct, null);
 
-                if (modgroup != null)
-                    foreach(var mod in modgroup)
+                if (groupModifiers != null)
+                    foreach(var mod in groupModifiers)
                     {
                         if (mod.Items.Any())
                         {

@@ -445,12 +445,12 @@ namespace Resto.Front.Plugins.Brilenor.Rpc.Methods
                     else
                     {
                         var compound = session.AddOrderCompoundItem(product, deliveryOrderStub, guest, productSize, OrderItemCourse.Default);
-                        var primaryC = session.AddPrimaryComponent(product, deliveryOrderStub, compound, i.Price);
+                        var primaryComponent = session.AddPrimaryComponent(product, deliveryOrderStub, compound, i.Price);
                         session.ChangeOrderCookingItemAmount(i.Quantity.GetValueOrDefault(), compound, deliveryOrderStub);
 
                         if (i.Modifiers != null && i.Modifiers.Count > 0)
                         {
-                            FillOrderItemModifiers(i.Modifiers, product, session, primaryC, deliveryOrderStub, compound, template);
+                            FillOrderItemModifiers(i.Modifiers, product, session, primaryComponent, deliveryOrderStub, compound, template);
                         }
                     }
                 }
