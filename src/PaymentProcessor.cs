@@ -108,12 +108,12 @@ namespace Resto.Front.Plugins.Brilenor
 				{
 					// Сбрасывание Гуида
 					this._qrCode = null;
-					// Удаление очистки эмуляции сканера.
+					// Отписка от клавиатурного перехватчика.
 					this._keyboardListener.NewText -= this.ChangeCurrentQr;
 					PluginContext.Log.Warn("The user did not scan the barcode. Operation canceled");
 					throw new PaymentActionFailedException("Штрих-код не просканирован");
 				}
-				// low на клавиатурный перехватчик. Функция эмуляции сканера выполнена, и не используется в уровне плагина API.
+				// Отписка от клавиатурного перехватчика: код отсканирован.
 				this._keyboardListener.NewText -= this.ChangeCurrentQr;
 				// попытка найти карту в системе лояльности, если карта не найдена, будет выброшено исключение
 				try
@@ -460,7 +460,7 @@ namespace Resto.Front.Plugins.Brilenor
 				{
 					return;
 				}
-				// Проверка чтения сканера как GUID транмат. см нотации формата GUID.
+				// Проверка, что первые 36 символов - GUID в формате с дефисами.
 				if (Guid.TryParse(e.Text.Substring(0,36), out _))
 				{
 					PluginContext.Log.Info("Line read " + e.Text);

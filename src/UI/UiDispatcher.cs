@@ -16,7 +16,7 @@ namespace Resto.Front.Plugins.Brilenor.UI
             Initialize();
         }
 
-        public static void DispatcherCallback(Action Callback)
+        public static void DispatcherCallback(Action callback)
         {
             // With no WPF application, callbacks are silently dropped, and the generic version
             // returns the default value.
@@ -25,17 +25,17 @@ namespace Resto.Front.Plugins.Brilenor.UI
                 return;
             }
             // using Invoke, because UI interaction requires synchronous execution
-            Application.Current.Dispatcher.Invoke(Callback);
+            Application.Current.Dispatcher.Invoke(callback);
         }
 
-        public static T DispatcherCallback<T>(Func<T> Callback)
+        public static T DispatcherCallback<T>(Func<T> callback)
         {
             if (Application.Current?.Dispatcher == null)
             {
                 return default(T);
             }
             // using Invoke, because UI interaction requires synchronous execution
-            return Application.Current.Dispatcher.Invoke(Callback);
+            return Application.Current.Dispatcher.Invoke(callback);
         }
 
         private static void Initialize()
