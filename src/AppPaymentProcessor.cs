@@ -279,8 +279,8 @@ namespace Resto.Front.Plugins.Brilenor
                                                        IViewManager viewManager,
                                                        IPaymentDataContext context)
         {
-            // The number and origin are appended only when order is non-null, since the
-            // null-conditional yields null otherwise. A null order logs an empty id.
+            // The number and origin are appended only when order is non-null. A null order logs an
+            // empty id.
             PluginContext.Log.Info($"OnPreliminaryPaymentEditing. OrderId:{order?.Id}" + (order != null ? $", OrderNumber:{order.Number}, OriginName:{order.OriginName}" : ""));
             // A null order falls through to the throw below.
             if (order != null)
